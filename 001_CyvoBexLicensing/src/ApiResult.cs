@@ -1,0 +1,15 @@
+namespace CyvoBex.Licensing;
+
+/// <summary>Wynik wywołania API: sukces (2xx) albo błąd ze statusem i odpowiedzią.</summary>
+public sealed record ApiResult<T>(T? Value, int Status, ErrorResponse? Error) where T : class
+{
+    public bool Ok => Value is not null;
+    /// <summary>Brak sieci / timeout / 429 / 5xx — nie obalamy sesji na tej podstawie.</summary>
+    public bool Unreachable => Status == 0 || Status == 429 || Status >= 500;
+
+    public static ApiResult<T> Success(T value) => new(value, 200, null);
+    /// <summary>
+    /// Status 0 marks a transport failure, so Unreachable is true and the session should be kept.
+    /// </summary>
+    public static ApiResult<T> NetworkError(string message) => new(null, 0, new("network", message));
+}

@@ -1,0 +1,17 @@
+namespace CyvoBex.Licensing;
+
+/// <summary>Request aktywacji licencji.</summary>
+public sealed record ActivateRequest(string Login, string Password, string Hwid, string Label, string AppVersion, string ServerId, string? Code = null);
+
+/// <summary>Request odświeżenia sesji (heartbeat).</summary>
+public sealed record RefreshRequest(
+    Guid SessionId,
+    string RefreshSecret,
+    string Hwid,
+    int ClientCount,
+    string AppVersion,
+    string PackageVersion,
+    string? LatestFor = null,
+    CharInfo[]? Chars = null,
+    ProxyUse[]? Proxies = null,
+    int? OwnClients = null);

@@ -1,0 +1,6 @@
+namespace CyvoBex.Licensing;
+
+/// <summary>
+/// A record, so two results are equal when Ok and Message match.
+/// </summary>
+public sealed record RemoteResult(bool Ok, string Message);
