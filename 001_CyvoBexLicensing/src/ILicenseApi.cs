@@ -12,11 +12,10 @@ public interface ILicenseApi
     Task<ApiResult<HubServersResponse>> GetServersAsync(string token, string hwid, CancellationToken ct = default);
     Task<ApiResult<BotVersionInfo[]>> GetBotVersionsAsync(CancellationToken ct = default);
 
-    /// <summary>Link do panelu WWW. Domyślnie nieobsługiwane.</summary>
-    Task<ApiResult<WebLinkResponse>> GetWebLinkAsync(string token, string hwid, string? next, CancellationToken ct = default) =>
-        Task.FromResult(ApiResult<WebLinkResponse>.NetworkError("unsupported"));
-    /// <summary>Best-effort: zgłasza serwerowi nieznaną instalację. Domyślnie nic nie robi.</summary>
-    Task ReportUnknownInstallAsync(UnknownInstallReport report, string token, string hwid, CancellationToken ct = default) => Task.CompletedTask;
+    /// <summary>Link do panelu WWW.</summary>
+    Task<ApiResult<WebLinkResponse>> GetWebLinkAsync(string token, string hwid, string? next, CancellationToken ct = default);
+    /// <summary>Best-effort: zgłasza serwerowi nieznaną instalację.</summary>
+    Task ReportUnknownInstallAsync(UnknownInstallReport report, string token, string hwid, CancellationToken ct = default);
 }
 
 /// <summary>Klucze feature banera ogólne (bot na poziomie aplikacji).</summary>

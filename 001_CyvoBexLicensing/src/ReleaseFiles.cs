@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using CyvoBex.Shared;
 
 namespace CyvoBex.Licensing;
 

@@ -64,7 +64,7 @@ public static class SignedEnvelope
     /// <summary>Public key ECDSA P-256 từ PEM <c>-----BEGIN PUBLIC KEY-----</c>.</summary>
     public static ECDsa PublicKeyFromPem(string pem)
     {
-        var e = ECDsa.Create();
+        var e = ECDsa.Create("ECDsa");
         e.ImportFromPem(pem);
         return e;
     }

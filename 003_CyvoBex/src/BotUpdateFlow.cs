@@ -71,7 +71,7 @@ internal sealed class BotUpdateFlow(Updater up, string installDir)
                 {
                     // Checked after fetching, so a retry after closing the bot finds the package
                     // in the cache.
-                    throw new LauncherException("Bot đang chạy — đóng bot rồi bấm lại ô để cài bản mới", Recoverable: true, FixGuide.BotRunning);
+                    throw new LauncherException("Bot đang chạy — đóng bot rồi bấm lại ô để cài bản mới", needsAction: true, FixGuide.BotRunning);
                 }
 
                 installingStarted?.Invoke(); // → label "đang cài đặt…" trên UI thread
@@ -84,15 +84,15 @@ internal sealed class BotUpdateFlow(Updater up, string installDir)
                 }
                 catch (InstallBrokenException e)
                 {
-                    throw new LauncherException(e.Message, Recoverable: false, FixGuide.FileLocked);
+                    throw new LauncherException(e.Message, needsAction: false, FixGuide.FileLocked);
                 }
                 catch (IOException e)
                 {
-                    throw new LauncherException(LauncherStrings.InstallFailed(e.Message), Recoverable: false, FixGuide.FileLocked);
+                    throw new LauncherException(LauncherStrings.InstallFailed(e.Message), needsAction: false, FixGuide.FileLocked);
                 }
                 catch (UnauthorizedAccessException e)
                 {
-                    throw new LauncherException(LauncherStrings.InstallFailed(e.Message), Recoverable: false, FixGuide.FileLocked);
+                    throw new LauncherException(LauncherStrings.InstallFailed(e.Message), needsAction: false, FixGuide.FileLocked);
                 }
                 finally { _installing = false; }
             }

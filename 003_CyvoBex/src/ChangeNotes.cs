@@ -4,7 +4,7 @@ internal static class ChangeNotes
 {
     /// <summary>
     /// CR is stripped before splitting on LF. Blank lines are skipped, and only the first non-blank
-    /// line can be Lead.
+    /// line can be Summary.
     /// </summary>
     public static List<(NoteKind Kind, string Text)> Parse(string? notes)
     {
@@ -28,9 +28,9 @@ internal static class ChangeNotes
             }
             else
             {
-                lines.Add((first ? NoteKind.Lead : NoteKind.Body, s));
+                lines.Add((first ? NoteKind.Summary : NoteKind.Text, s));
             }
-            // Cleared after any kind, so a leading heading or bullet means there is no Lead.
+            // Cleared after any kind, so a leading heading or bullet means there is no Summary.
             first = false;
         }
         return lines;
@@ -42,7 +42,7 @@ internal static class ChangeNotes
         foreach (var (kind, text) in Parse(notes))
         {
             // Only the first parsed line is examined.
-            return kind == NoteKind.Lead ? text : null;
+            return kind == NoteKind.Summary ? text : null;
         }
         return null;
     }

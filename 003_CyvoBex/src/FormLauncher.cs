@@ -1282,7 +1282,7 @@ internal sealed class FormLauncher : Form
         var buf = new byte[fs.Length - start];
         int got = 0, n;
         while (got < buf.Length && (n = fs.Read(buf, got, buf.Length - got)) > 0) got += n;
-        return got == buf.Length ? buf : buf[..got];
+        return got == buf.Length ? buf : buf.Take(got).ToArray();
     }
 
     private void OpenDataFolder()
@@ -1490,7 +1490,7 @@ internal sealed class FormLauncher : Form
             Render();
             return;
         }
-        if (result != SelfUpdate.Result.Applied)
+        if (result != SelfUpdate.Result.Ok)
         {
             // Không áp được (file bị giữ / không có quyền): chờ người dùng bấm thử lại
             LicenseLog.Write("launcher", "Không áp được Launcher " + _stagedLauncher + " (" + result + ", " + own + ") — chờ người dùng bấm thử lại");
