@@ -21,6 +21,7 @@ internal sealed class UiPalette
     public Color TextDisabled;
     public Color Disabled;
     public Color DisabledBg;
+    public Color OnDisabled;
     public Color Accent;
     public Color AccentHover;
     public Color AccentPressed;
@@ -74,6 +75,7 @@ internal static class UiColors
 
         Disabled = ColorTranslator.FromHtml("#cbd5e1"),
         DisabledBg = ColorTranslator.FromHtml("#f1f4f8"),
+        OnDisabled = ColorTranslator.FromHtml("#475569"),       // slate-600
 
         Accent = ColorTranslator.FromHtml("#00a39a"),
         AccentHover = ColorTranslator.FromHtml("#00867f"),
@@ -137,6 +139,7 @@ internal static class UiColors
 
         Disabled = ColorTranslator.FromHtml("#475569"),
         DisabledBg = ColorTranslator.FromHtml("#1b263b"),
+        OnDisabled = ColorTranslator.FromHtml("#cbd5e1"),       // slate-300
 
         Accent = ColorTranslator.FromHtml("#0f7cd7"),
         AccentHover = ColorTranslator.FromHtml("#2d92de"),
