@@ -762,7 +762,7 @@ internal sealed class FormLauncher : Form
             }
             bool justInstalled = false;
             string? missed = null;
-            if (d.Action == VersionAction.Install && _forceReinstall && installed != null)
+            if (d.Action != VersionAction.Install && _forceReinstall && installed != null)
             {
                 // Lần cài trước bị ngắt: cài lại đúng bản đang có
                 var forced = BotVersionPolicy.Find(_versions, installed.ToString());
@@ -1301,6 +1301,7 @@ internal sealed class FormLauncher : Form
         RestartExe = Environment.ProcessPath;
         RestartMoved = true;
         RestartInTray = false; // người dùng vừa thao tác: mở lại cửa sổ, không vào khay
+        _keepSession = true;
         Quit();
     }
 

@@ -247,7 +247,7 @@ internal sealed class HubSession
         "server_not_allowed", "session_revoked", "session_expired",
         "not_licensed",
         "invalid_request", "trial_used", "trial_ip_limit",
-        "expired", "pending_order",
+        "expired", "pending_order", "bot_limit",
     };
 
     public async Task<HandOffResult> HandOffAsync(string serverId)
@@ -263,13 +263,36 @@ internal sealed class HubSession
         await _op.WaitAsync();
         try
         {
-            result = await _store.Exclusive(s =>
+            result = await _store.Exclusive(async s =>
             {
                 _s = s;
                 if (s == null || string.IsNullOrEmpty(s.Token))
-                    return Task.FromResult(new HandOffResult(HandOffStatus.SignedOut, "signed_out", null));
-                _botOwns = true;
-                return Task.FromResult(HandOffResult.Ok);
+                    return new HandOffResult(HandOffStatus.SignedOut, "signed_out", null);
+                // Báo hub server bot sắp mở; phiên mới trả về thay phiên cũ như lúc đăng nhập
+                var r = await _api.SelectServerAsync(new SelectServerRequest(
+                    s.SessionId, s.RefreshSecret, _hwid, serverId, 0, _appVersion()));
+                if (r.Ok)
+                {
+                    await AcceptAsync(s, r.Value!);
+                    _offline = false;
+                    _botOwns = true;
+                    return HandOffResult.Ok;
+                }
+                if (Unreachable(r))
+                {
+                    // Mất mạng: chỉ mở được server mà phiên đang giữ
+                    _offline = true;
+                    string? current = ServerOf(s.Token);
+                    return current == serverId ? HandOffResult.Ok : new HandOffResult(HandOffStatus.Offline, null, current);
+                }
+                string code = LicenseMessages.CodeOf(r.Error) ?? "error";
+                if (code == "server_not_allowed") return new HandOffResult(HandOffStatus.NotAllowed, code);
+                if (code is "session_revoked" or "session_expired" or "session_reused")
+                {
+                    await DropSessionAsync(s);
+                    return new HandOffResult(HandOffStatus.SignedOut, code);
+                }
+                return new HandOffResult(HandOffStatus.Error, code);
             });
             return result;
         }

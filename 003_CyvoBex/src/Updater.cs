@@ -223,6 +223,7 @@ internal sealed class Updater
             tmp = Path.Combine(Path.GetTempPath(), $"cyvobex-bot-delta-{Guid.NewGuid():N}.zip");
             dst = new FileStream(tmp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Delete);
             long done = 0;
+            bool gone = false;
             // leaveOpen keeps dst usable after the archive is disposed. The central directory is
             // written only at that dispose, before the flush below.
             using (var zip = new ZipArchive(dst, ZipArchiveMode.Create, leaveOpen: true))
@@ -232,16 +233,21 @@ internal sealed class Updater
                     if (bytes is null)
                     {
                         LicenseLog.Write("launcher", $"cập nhật theo file: không tải được {e.Path} → tải cả gói");
-                        // Returning null leaves the try without reaching the catch, so the partial
-                        // temp zip is removed here.
-                        dst.Dispose(); dst = null; TryDelete(tmp);
-                        return null;
+                        gone = true;
+                        break;
                     }
                     var z = zip.CreateEntry(e.Path, CompressionLevel.NoCompression);
                     using (var zs = z.Open()) await zs.WriteAsync(bytes, ct).ConfigureAwait(false);
                     done += bytes.Length;
                     progress?.Report((done, todo));
                 }
+            if (gone)
+            {
+                // Returning null leaves the try without reaching the catch, so the partial temp zip
+                // is removed here, once the archive has been left.
+                dst.Dispose(); dst = null; TryDelete(tmp);
+                return null;
+            }
             await dst.FlushAsync(ct).ConfigureAwait(false);
             dst.Position = 0;
             return dst;

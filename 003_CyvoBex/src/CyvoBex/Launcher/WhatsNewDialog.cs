@@ -11,7 +11,7 @@ internal sealed class WhatsNewDialog : Form
     /// Kept in the order given; a row's position in the sidebar is its index here.
     /// </summary>
     private readonly BotVersionInfo[] _versions;
-    private readonly string? _current;
+    private readonly Version? _current;
     private readonly List<(Panel Box, Label Text)> _rows = [];
     private readonly List<(Label Label, int Indent)> _wrap = [];
     private readonly Label _header = new();
@@ -25,9 +25,8 @@ internal sealed class WhatsNewDialog : Form
     public WhatsNewDialog(BotVersionInfo[] versions, Version? installed, Icon? icon)
     {
         _versions = versions ?? [];
-        // Formatted as major.minor.build to compare with each entry's Version string. ToString(3)
-        // throws if installed has fewer than three components.
-        _current = installed?.ToString(3);
+        // Compared as versions with each entry (BotVersionPolicy.Same), so "1.8" matches 1.8.0.0.
+        _current = installed;
         Text = "Có gì mới";
         if (icon != null) Icon = icon; else ShowIcon = false;
         AutoScaleMode = AutoScaleMode.Dpi;
@@ -115,7 +114,7 @@ internal sealed class WhatsNewDialog : Form
 
         // Opens on the installed version when it is listed, otherwise on the first entry. With an
         // empty list, Select shows the "could not load" message.
-        var current = Array.FindIndex(_versions, v => v.Version == _current);
+        var current = Array.FindIndex(_versions, v => BotVersionPolicy.Same(_current, v.Version));
         Select(current >= 0 ? current : 0);
     }
 
@@ -126,7 +125,7 @@ internal sealed class WhatsNewDialog : Form
         var box = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0), BackColor = LauncherTheme.Bg, Cursor = Cursors.Hand };
         var text = new Label
         {
-            Text = LauncherStrings.WhatsNewRow(v.Version, v.Version == _current),
+            Text = LauncherStrings.WhatsNewRow(v.Version, BotVersionPolicy.Same(_current, v.Version)),
             Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft,
             ForeColor = LauncherTheme.Text, BackColor = Color.Transparent,
             UseMnemonic = false, AutoEllipsis = true,
@@ -171,7 +170,7 @@ internal sealed class WhatsNewDialog : Form
             SideMenu.SetSelected(_rows[j].Box, _rows[j].Text, j == i);
         var v = _versions[i];
         _header.Text = LauncherStrings.WhatsNewHeader(v.Version, v.PublishedAt);
-        _tag.Visible = v.Version == _current;
+        _tag.Visible = BotVersionPolicy.Same(_current, v.Version);
         Fill(v.Notes, "Bản này chưa có ghi chú.");
     }
 

@@ -111,8 +111,9 @@ internal sealed class StateView : UserControl
         // Buttons are shown for any non-null label, even an empty one, while title and body hide
         // when empty.
         _primary.Visible = primary is not null;
-        // Undoes SetBusy for the primary button.
+        // Undoes SetBusy for both buttons.
         _primary.Enabled = true;
+        _secondary.Enabled = true;
         _secondary.Text = secondary ?? "";
         _secondary.Visible = secondary is not null;
         // The gap applies only after a visible primary button, so a lone secondary button stays
