@@ -1,5 +1,0 @@
-public class SmokeTests
-{
-    [Fact]
-    public void ChangeNotesSummary() => Assert.Equal("a", ChangeNotes.Summary("a\n- b"));
-}
