@@ -37,7 +37,13 @@ internal static class CrashEvidence
     public static List<Item> Events(DateTime from, DateTime to)
     {
         var list = new List<Item>();
-        try
+        // Đọc trong hàm riêng: nơi không có Event Log (Mono) lỗi nạp kiểu cũng rơi vào catch dưới
+        try { Read(); }
+        catch (Exception) { /* log không đọc được */ }
+        // Sorted oldest first, so LastOrDefault in LastBotCrash yields the newest crash.
+        return [.. list.OrderBy(i => i.Time)];
+
+        void Read()
         {
             // Query XML (UTC o-format) — chọn đúng sự kiện thay vì quét cả log
             var xpath = "*[System[Provider[@Name='Application Error' or @Name='.NET Runtime' or @Name='Windows Error Reporting'] " +
@@ -50,16 +56,15 @@ internal static class CrashEvidence
                 // FormatDescription có thể null/ném nếu provider không cài trên máy → fallback properties
                 string txt;
                 try { txt = rec.FormatDescription() ?? ""; } catch (EventLogException) { txt = ""; }
-                var props = rec.Properties.Select(p => p.Value?.ToString() ?? "").ToList();
+                // Vòng lặp, không lambda: lambda có kiểu Event Log làm hỏng lớp lambda chung của cả file trên Mono
+                var props = new List<string>();
+                foreach (var p in rec.Properties) props.Add(p.Value?.ToString() ?? "");
                 if (txt.Length == 0) txt = string.Join(" | ", props);
                 var item = new Item { Time = rec.TimeCreated ?? from, Id = rec.Id, Source = rec.ProviderName ?? "", Text = txt.Trim(), Props = props };
                 // Dropping "?" here means every returned item names one of Exes.
                 if (item.Exe != "?") list.Add(item); // chỉ giữ sự kiện của 3 exe
             }
         }
-        catch (Exception) { /* log không đọc được */ }
-        // Sorted oldest first, so LastOrDefault in LastBotCrash yields the newest crash.
-        return [.. list.OrderBy(i => i.Time)];
     }
 
     /// <summary>Tóm tắt cho người đọc: ghép 1026 (C#) với 1000 (native) lân cận cùng exe.</summary>
