@@ -78,6 +78,8 @@ internal static class Installer
                 if (lines[i][0] == 'N') { if (File.Exists(target)) File.Delete(target); }
                 // Không có bản cũ: lúc ngắt file chưa bị dời đi, vẫn là bản cũ.
                 else if (File.Exists(backup)) File.Move(backup, target, true);
+                // Bản cũ không còn ở cả hai chỗ: không trả lại được.
+                else if (!File.Exists(target)) left++;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { left++; }
         }
