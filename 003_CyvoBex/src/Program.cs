@@ -26,10 +26,14 @@ internal static class Program
             if (pick.ShowDialog() != DialogResult.OK || pick.ChosenDir == null) return;
             dir = pick.ChosenDir;
             // "Dùng mặc định" không qua ChooseFresh — ghi nhớ ở đây
-            if (dir == InstallLocation.Default) InstallLocation.ChooseFresh(dir);
+            if (dir == InstallLocation.Default && InstallLocation.ChooseFresh(dir) is { } err)
+            {
+                MessageBox.Show(LauncherStrings.InstallDirFail(err), "CyvoBex Launcher", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
         }
         _installDir = dir;
-        // Sau khi chuyển thư mục (--moved), dọn file còn sót ở chỗ cũ; còn sót nữa thì dọn lần mở sau
+        // Lần mở sau khi chuyển thư mục (--moved) dọn file còn sót ở chỗ cũ; còn sót nữa thì dọn ở lần mở kế tiếp
         InstallLocation.CleanupMoved();
 
         string logs = Path.Combine(dir, "Logs");

@@ -87,9 +87,9 @@ internal static class InstallLocation
                 copied.Add(dst);
                 progress.Report((i + 1, files.Length));
             }
-            // Chỗ cũ nhớ trước chỗ mới: có ngắt giữa hai lần ghi thì vẫn dọn được.
-            Remember(MovedValue, from);
+            // Chỗ mới nhớ trước chỗ cũ: ngắt giữa hai lần ghi chỉ để sót file ở chỗ cũ, không bao giờ dọn nhầm chỗ đang dùng.
             Remember(DirValue, to);
+            Remember(MovedValue, from);
         }
         catch
         {
