@@ -8,15 +8,6 @@ using Label = System.Windows.Forms.Label;
 /// <summary>Chọn bản bot, ghim, "Có gì mới", mở bot (BotProcess) và các hàm thư viện chúng dựa vào.</summary>
 public class BotTests
 {
-    // xunit chạy bản sao (shadow copy) của assembly ở thư mục khác; Mono chỉ tìm libkernel32.so cạnh assembly
-    // → chép sang đó cho UiThemeSetting trong FormLauncher (lớp test khác có thể đang chép cùng lúc)
-    static BotTests()
-    {
-        var at = Path.Combine(Path.GetDirectoryName(typeof(FormLauncher).Assembly.Location)!, "libkernel32.so");
-        try { if (!File.Exists(at)) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libkernel32.so"), at); }
-        catch (IOException) { }
-    }
-
     private static readonly DateTime Day = new(2025, 3, 1, 0, 0, 0, DateTimeKind.Utc);
 
     private static BotVersionInfo[]? List(string? versions) =>
@@ -123,7 +114,7 @@ public class BotTests
 
         string? tile = null;
         bool forceAfter = true;
-        OnUi(async () =>
+        Ui.Run(async () =>
         {
             Assert.Null(await session.LoginAsync("an@x.vn", "pw", remember: true));
             using var form = new FormLauncher(deps);
@@ -170,13 +161,16 @@ public class BotTests
     public void WhatsNewMarksInstalledVersionAndOpensOnIt(string? installed, int current)
     {
         BotVersionInfo[] list = [new("1.9", Day, "## Mới\n- a", 1), new("1.8", Day, "Sửa lỗi", 1)];
-        using var dialog = new WhatsNewDialog(list, installed == null ? null : Version.Parse(installed), null);
-        dialog.Show();
-        var rows = ((List<(Panel Box, Label Text)>)Field(dialog, "_rows").GetValue(dialog)!).Select(r => r.Text.Text);
-        Assert.Equal(list.Select((v, i) => LauncherStrings.WhatsNewRow(v.Version, i == current)), rows);
-        Assert.Equal(Math.Max(current, 0), (int)Field(dialog, "_index").GetValue(dialog)!);
-        Assert.Equal(current >= 0, ((Label)Field(dialog, "_tag").GetValue(dialog)!).Visible);
-        dialog.Close();
+        Ui.Run(() =>
+        {
+            using var dialog = new WhatsNewDialog(list, installed == null ? null : Version.Parse(installed), null);
+            dialog.Show();
+            var rows = ((List<(Panel Box, Label Text)>)Field(dialog, "_rows").GetValue(dialog)!).Select(r => r.Text.Text);
+            Assert.Equal(list.Select((v, i) => LauncherStrings.WhatsNewRow(v.Version, i == current)), rows);
+            Assert.Equal(Math.Max(current, 0), (int)Field(dialog, "_index").GetValue(dialog)!);
+            Assert.Equal(current >= 0, ((Label)Field(dialog, "_tag").GetValue(dialog)!).Visible);
+            dialog.Close();
+        });
     }
 
     // ---------------- Mở bot ----------------
@@ -414,23 +408,5 @@ public class BotTests
         type.CreateType();
         ab.SetEntryPoint(main, PEFileKinds.ConsoleApplication);
         ab.Save(Updater.BotExe);
-    }
-
-    /// <summary>Chạy việc async trên luồng test với ngữ cảnh WinForms, bơm thông điệp tới khi xong — continuation của form quay về luồng này.</summary>
-    private static void OnUi(Func<Task> body)
-    {
-        var context = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        try
-        {
-            var task = body();
-            for (var end = DateTime.UtcNow.AddSeconds(30); !task.IsCompleted; Thread.Sleep(5))
-            {
-                Assert.True(DateTime.UtcNow < end, "Hết giờ chờ giao diện");
-                Application.DoEvents();
-            }
-            task.GetAwaiter().GetResult();
-        }
-        finally { SynchronizationContext.SetSynchronizationContext(context); }
     }
 }

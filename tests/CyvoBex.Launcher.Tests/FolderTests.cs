@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using Microsoft.Win32;
 using static Folder;
 
@@ -173,7 +172,7 @@ public class InstallDirDialogTests
         DialogResult result = default;
         string? chosen = null;
 
-        OnUiThread(() =>
+        Ui.Run(() =>
         {
             using var d = new InstallDirDialog(InstallLocation.Default, () => null, null, firstRun: true);
             d.Shown += (_, _) => { Get<TextBox>(d, "_target").Text = tmp["games"]; Get<Button>(d, "_move").PerformClick(); };
@@ -195,7 +194,7 @@ public class InstallDirDialogTests
         string from = Install(tmp["A/CyvoBex"]);
         string? status = null;
 
-        OnUiThread(() =>
+        Ui.Run(() =>
         {
             using var d = new InstallDirDialog(from, () => "Đóng bot trước khi chuyển", null);
             d.Shown += (_, _) =>
@@ -215,17 +214,6 @@ public class InstallDirDialogTests
 
     private static T Get<T>(Form f, string name) =>
         (T)typeof(InstallDirDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f)!;
-
-    /// <summary>Hộp thoại trên luồng STA riêng: WinForms tự đặt SynchronizationContext của nó để await quay về luồng UI.</summary>
-    private static void OnUiThread(Action a)
-    {
-        ExceptionDispatchInfo? err = null;
-        var t = new Thread(() => { try { a(); } catch (Exception ex) { err = ExceptionDispatchInfo.Capture(ex); } });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        Assert.True(t.Join(30000), "hộp thoại không đóng");
-        err?.Throw();
-    }
 }
 
 file static class Folder

@@ -4,6 +4,62 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
+internal static class TestSetup
+{
+    // xunit chạy bản sao (shadow copy) của assembly ở thư mục khác; Mono chỉ tìm libkernel32.so cạnh
+    // assembly → chép sang đó trước mọi test (NoticeSeen, UiThemeSetting, FormLauncher)
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void CopyKernel32()
+    {
+        var at = Path.Combine(Path.GetDirectoryName(typeof(NoticeSeen).Assembly.Location)!, "libkernel32.so");
+        var lib = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libkernel32.so");
+        if (File.Exists(lib) && !File.Exists(at)) File.Copy(lib, at);
+    }
+}
+
+/// <summary>
+/// Một luồng giao diện chung cho mọi test tạo form, với message loop thật (Application.Run) như Launcher:
+/// form của các test không rải trên nhiều luồng, continuation của await quay về luồng này.
+/// </summary>
+internal static class Ui
+{
+    private static readonly Lazy<SynchronizationContext> Context = new(() =>
+    {
+        var ready = new TaskCompletionSource<SynchronizationContext>();
+        var t = new Thread(() =>
+        {
+            var c = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(c);
+            ready.SetResult(c);
+            Application.Run();
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        return ready.Task.Result;
+    });
+
+    public static void Run(Action body) => Run(() => { body(); return Task.CompletedTask; });
+
+    public static void Run(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Context.Value.Post(async _ =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception ex) { done.SetException(ex); }
+        }, null);
+        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)) || done.Task.IsCompleted, "Hết giờ chờ giao diện");
+        done.Task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Chờ điều kiện trên luồng giao diện mà không chặn message loop.</summary>
+    public static async Task Until(Func<bool> done, int seconds = 20)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(10))
+            Assert.True(DateTime.UtcNow < end, "Hết giờ chờ giao diện");
+    }
+}
+
 /// <summary>Một yêu cầu hub loopback đã nhận.</summary>
 internal sealed record HubRequest(string Method, string Path, string Query, WebHeaderCollection Headers, byte[] Body)
 {

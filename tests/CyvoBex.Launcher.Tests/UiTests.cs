@@ -7,15 +7,6 @@ using System.Reflection;
 /// </summary>
 public class UiTests
 {
-    // xunit chạy bản sao (shadow copy) của assembly ở thư mục khác; Mono chỉ tìm libkernel32.so
-    // cạnh assembly → chép sang đó cho NoticeSeen / UiThemeSetting
-    static UiTests()
-    {
-        var at = Path.GetDirectoryName(typeof(NoticeSeen).Assembly.Location)!;
-        var lib = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libkernel32.so");
-        if (File.Exists(lib) && !File.Exists(Path.Combine(at, "libkernel32.so"))) File.Copy(lib, Path.Combine(at, "libkernel32.so"));
-    }
-
     // Hai nhóm, ba server; gói đã hết hạn
     private static readonly HubServersResponse Servers = new("an@x.vn", false, "expired", "Cơ bản", 0,
     [
@@ -40,9 +31,9 @@ public class UiTests
     [Fact]
     public void HubShowsTilesExpiredBannerAndPlanLine_GroupFilters()
     {
-        OnHub(HubAnswers, (form, hub, _) =>
+        OnHub(HubAnswers, async (form, hub, _) =>
         {
-            Pump(() => form.Controls.Count == 1 && form.Controls[0] is HubView);
+            await Ui.Until(() => form.Controls.Count == 1 && form.Controls[0] is HubView);
             Assert.Single(hub.Seen("api/license/refresh"));
             var view = form.Controls[0];
 
@@ -67,14 +58,14 @@ public class UiTests
         var was = UiColors.Current;
         try
         {
-            OnHub(HubAnswers, (form, _, dir) =>
+            OnHub(HubAnswers, async (form, _, dir) =>
             {
-                Pump(() => form.Controls.Count == 1 && form.Controls[0] is HubView);
+                await Ui.Until(() => form.Controls.Count == 1 && form.Controls[0] is HubView);
                 var old = form.Controls[0];
                 var dark = (ToolStripMenuItem)typeof(HubView).GetField("_dark", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(old)!;
                 dark.PerformClick();
                 // ThemeSelected chỉ báo sau khi menu đóng (BeginInvoke)
-                Pump(() => form.Controls.Count == 1 && form.Controls[0] != old);
+                await Ui.Until(() => form.Controls.Count == 1 && form.Controls[0] != old);
 
                 var ini = File.ReadAllLines(dir["Settings/General.ini"]).Select(l => l.Trim()).ToArray();
                 Assert.Equal(["[Microauto]", "Theme=dark"], ini.Where(l => l.Length > 0));
@@ -90,13 +81,13 @@ public class UiTests
     [Fact]
     public void ServerListErrorRetryLeavesBothButtonsUsable()
     {
-        OnHub(r => r.Path == "api/license/servers" ? HubReply.Error(503, "maintenance") : HubAnswers(r), (form, hub, _) =>
+        OnHub(r => r.Path == "api/license/servers" ? HubReply.Error(503, "maintenance") : HubAnswers(r), async (form, hub, _) =>
         {
-            Pump(() => form.Controls[0] is StateView { Primary: { Text: "Thử lại", Visible: true } });
+            await Ui.Until(() => form.Controls[0] is StateView { Primary: { Text: "Thử lại", Visible: true } });
             var state = (StateView)form.Controls[0];
             state.Primary.PerformClick();
             // SetBusy khoá cả hai nút, lần tải lại lỗi tiếp phải mở lại cả hai
-            Pump(() => hub.Seen("api/license/servers").Length == 2 && state.Primary.Text == "Thử lại");
+            await Ui.Until(() => hub.Seen("api/license/servers").Length == 2 && state.Primary.Text == "Thử lại");
             Assert.True(state.Primary.Enabled);
             Assert.True(All(state).OfType<Button>().Single(b => b.Text == "Đăng xuất").Enabled);
         });
@@ -166,12 +157,10 @@ public class UiTests
 
     /// <summary>
     /// Phiên đã lưu từ lần trước, hub loopback (refresh trả phiên chưa có gói, còn lại do answer),
-    /// FormLauncher tự khởi động khi hiện; message loop chạy trên luồng test.
+    /// FormLauncher tự khởi động khi hiện; chạy trên luồng giao diện chung (Ui).
     /// </summary>
-    private static void OnHub(Func<HubRequest, HubReply?> answer, Action<FormLauncher, TestHub, TempDir> body)
+    private static void OnHub(Func<HubRequest, HubReply?> answer, Func<FormLauncher, TestHub, TempDir, Task> body) => Ui.Run(async () =>
     {
-        var context = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var key = TestKeys.NewKey();
         using var dir = new TempDir();
         using var hub = new TestHub(r => answer(r)
@@ -192,24 +181,14 @@ public class UiTests
         try
         {
             form.Show();
-            body(form, hub, dir);
+            await body(form, hub, dir);
         }
         finally
         {
             form.Quit();
             form.Dispose();
-            SynchronizationContext.SetSynchronizationContext(context);
         }
-    }
-
-    private static void Pump(Func<bool> done)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(10); !done(); Thread.Sleep(10))
-        {
-            Assert.True(DateTime.UtcNow < end, "Hết giờ chờ giao diện");
-            Application.DoEvents();
-        }
-    }
+    });
 
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
