@@ -10,7 +10,6 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Security;
 
 /// <summary>Các client hub còn lại qua hub loopback, trợ lý, mã lỗi, log seal và mã hoá gói.</summary>
-[Collection("WinForms")]
 public class ClientTests
 {
     private const string Tk = "tk";
@@ -229,44 +228,17 @@ public class ClientTests
     private static IEnumerable<FormAssistant.Bubble> Bubbles(Control c) =>
         c.Controls.Cast<Control>().SelectMany(x => x is FormAssistant.Bubble b ? [b] : Bubbles(x));
 
-    /// <summary>
-    /// Chạy tiếp các await của form trên luồng test. Mono đặt WindowsFormsSynchronizationContext mỗi lần dựng
-    /// control, và context đó gửi về luồng đầu tiên từng dùng WinForms — có thể không phải luồng test này.
-    /// </summary>
-    private sealed class UiContext : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _q = new();
-        public override void Post(SendOrPostCallback d, object? state) => _q.Enqueue((d, state));
-
-        /// <summary>Chạy start với context này rồi bơm tới khi done (tối đa 20 giây).</summary>
-        public void Run(Action start, Func<bool> done)
-        {
-            var old = Current;
-            var until = DateTime.UtcNow.AddSeconds(20);
-            try
-            {
-                SetSynchronizationContext(this);
-                start();
-                while (!done() && DateTime.UtcNow < until)
-                {
-                    SetSynchronizationContext(this);
-                    while (_q.TryDequeue(out var w)) w.Item1(w.Item2);
-                    Application.DoEvents();
-                    Thread.Sleep(10);
-                }
-            }
-            finally { SetSynchronizationContext(old); }
-            Assert.True(done());
-        }
-    }
-
     [Fact]
     public void AssistantDemoAnswersSampleQuestion()
     {
-        using var f = FormAssistant.Demo();
-        new UiContext().Run(f.Show, () => Bubbles(f).Any(b => b.Text.StartsWith("Nhân vật HiệpKháchA đang bật Đánh theo key")));
-        Assert.Contains("Sao nhân vật không đánh quái?", Bubbles(f).Select(b => b.Text));
-        Assert.Equal(AssistantStrings.Left(2, 50), F<Label>(f, "_quota").Text);
+        Ui.Run(async () =>
+        {
+            using var f = FormAssistant.Demo();
+            f.Show();
+            await Ui.Until(() => Bubbles(f).Any(b => b.Text.StartsWith("Nhân vật HiệpKháchA đang bật Đánh theo key")));
+            Assert.Contains("Sao nhân vật không đánh quái?", Bubbles(f).Select(b => b.Text));
+            Assert.Equal(AssistantStrings.Left(2, 50), F<Label>(f, "_quota").Text);
+        });
     }
 
     [Fact]
@@ -274,10 +246,14 @@ public class ClientTests
     {
         const string refusal = "Gói của bạn chưa có Trợ lý AI — nâng gói để dùng";
         using var hub = new TestHub(r => HubReply.Error(403, "feature_locked", refusal));
-        using var f = new FormAssistant(new FormAssistant.Options { Token = () => Tk, ApiUrl = hub.Url, Context = () => "", HandOff = _ => { } });
-        new UiContext().Run(f.Show, () => Bubbles(f).Any(b => b.Text == refusal));
-        Assert.False(F<TextBox>(f, "_input").Enabled);
-        Assert.False(F<UiButton>(f, "_send").Enabled);
+        Ui.Run(async () =>
+        {
+            using var f = new FormAssistant(new FormAssistant.Options { Token = () => Tk, ApiUrl = hub.Url, Context = () => "", HandOff = _ => { } });
+            f.Show();
+            await Ui.Until(() => Bubbles(f).Any(b => b.Text == refusal));
+            Assert.False(F<TextBox>(f, "_input").Enabled);
+            Assert.False(F<UiButton>(f, "_send").Enabled);
+        });
         Assert.Equal("Bearer " + Tk, hub.Seen("api/license/assistant/quota").Single().Headers["Authorization"]);
     }
 }

@@ -4,48 +4,10 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-/// <summary>
-/// Test dựng form: WinForms của Mono (X11) sập khi hai luồng cùng vẽ — nhóm này chạy riêng, không song song với nhóm nào.
-/// </summary>
-[CollectionDefinition("WinForms", DisableParallelization = true)]
-public class WinFormsCollection { }
-
 /// <summary>Góp ý từ Launcher: FormFeedback → FeedbackClient → hub loopback, gói log FeedbackBundle, dấu crash.</summary>
-[Collection("WinForms")]
 public class FeedbackTests
 {
     private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
-
-    /// <summary>
-    /// Chạy tiếp các await của form trên luồng test. Mono đặt WindowsFormsSynchronizationContext mỗi lần dựng
-    /// control, và context đó gửi về luồng đầu tiên từng dùng WinForms — có thể không phải luồng test này.
-    /// </summary>
-    private sealed class UiContext : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _q = new();
-        public override void Post(SendOrPostCallback d, object? state) => _q.Enqueue((d, state));
-
-        /// <summary>Chạy start với context này rồi bơm tới khi done (tối đa 20 giây).</summary>
-        public void Run(Action start, Func<bool> done)
-        {
-            var old = Current;
-            var until = DateTime.UtcNow.AddSeconds(20);
-            try
-            {
-                SetSynchronizationContext(this);
-                start();
-                while (!done() && DateTime.UtcNow < until)
-                {
-                    SetSynchronizationContext(this);
-                    while (_q.TryDequeue(out var w)) w.Item1(w.Item2);
-                    Application.DoEvents();
-                    Thread.Sleep(10);
-                }
-            }
-            finally { SetSynchronizationContext(old); }
-            Assert.True(done());
-        }
-    }
 
     // Options như FormLauncher.OpenFeedback dựng
     private static FormFeedback.Options Options(string api, string installDir) => new()
@@ -58,18 +20,17 @@ public class FeedbackTests
     };
 
     /// <summary>Mở hộp, gõ nội dung, tick kèm log, chọn lúc lỗi, bấm Gửi; xem form sau khi hub đã trả lời.</summary>
-    private static void Send(TestHub hub, TempDir dir, int when, Action<FormFeedback> check)
+    private static void Send(TestHub hub, TempDir dir, int when, Action<FormFeedback> check) => Ui.Run(async () =>
     {
         using var form = new FormFeedback(Options(hub.Url, dir.Path));
         form.Show();
         F<TextBox>(form, "_text").Text = "Bấm cài bot thì báo lỗi giải nén";
         F<CheckBox>(form, "_log").Checked = true;
         F<ComboBox>(form, "_when").SelectedIndex = when;
-        // SendAsync bắt context ở await → bấm trong context của test
-        new UiContext().Run(F<UiButton>(form, "_send").PerformClick,
-            () => !F<UiButton>(form, "_send").Text.StartsWith("Đang gửi") && hub.Requests.Count > 0);
+        F<UiButton>(form, "_send").PerformClick();
+        await Ui.Until(() => !F<UiButton>(form, "_send").Text.StartsWith("Đang gửi") && hub.Requests.Count > 0);
         check(form);
-    }
+    });
 
     /// <summary>Các phần multipart: tên field → (tên file, dữ liệu).</summary>
     private static Dictionary<string, (string? File, byte[] Data)> Parts(HubRequest r)
