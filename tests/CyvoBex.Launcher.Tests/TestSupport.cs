@@ -88,11 +88,7 @@ internal sealed class TestHub : IDisposable
     public TestHub(Func<HubRequest, HubReply> handle)
     {
         Handle = handle;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = "http://127.0.0.1:" + port + "/";
+        Url = FreeUrl();
         _listener.Prefixes.Add(Url);
         _listener.Start();
         _ = Task.Run(Loop);
@@ -136,7 +132,9 @@ internal sealed class TestHub : IDisposable
     public void Dispose() { try { _listener.Stop(); _listener.Close(); } catch (Exception) { } }
 
     /// <summary>Địa chỉ loopback không ai nghe — "mất mạng".</summary>
-    public static string DeadUrl()
+    public static string DeadUrl() => FreeUrl();
+
+    private static string FreeUrl()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
