@@ -100,10 +100,13 @@ public sealed class SealedLogWriter : IDisposable
         var nonce = frame.AsSpan(4, SealedLog.NonceSize);
         // The nonce is random for every frame because one key seals every line in the file.
         RandomNumberGenerator.Fill(nonce);
-        _aes.Encrypt(nonce, plain, frame.AsSpan(16, plain.Length), frame.AsSpan(16 + plain.Length));
-        // Only the write and flush are locked, so frames never interleave. Encryption runs outside
-        // the lock.
-        lock (_fs) { _fs.Write(frame); _fs.Flush(); }
+        // The shared AesGcm is not safe across threads, so encryption runs inside the lock with the
+        // write and flush; frames never interleave.
+        lock (_fs)
+        {
+            _aes.Encrypt(nonce, plain, frame.AsSpan(16, plain.Length), frame.AsSpan(16 + plain.Length));
+            _fs.Write(frame); _fs.Flush();
+        }
     }
 
     public void Dispose()
