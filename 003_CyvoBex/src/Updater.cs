@@ -262,6 +262,13 @@ internal sealed class Updater
             if (tmp != null) TryDelete(tmp);
             return null;
         }
+        catch
+        {
+            // Hủy hoặc lỗi khác: vẫn đóng và xoá zip tạm dở dang.
+            dst?.Dispose();
+            if (tmp != null) TryDelete(tmp);
+            throw;
+        }
     }
 
     internal static int ReadIdleMs = 30000;

@@ -115,6 +115,21 @@ public class FeedbackTests
         Assert.Equal(new byte[] { 1, 2, 3 }, log.Data);
     }
 
+    [Fact]
+    public void BundleSettingsHideSecretValuesInIniAndJson()
+    {
+        using var dir = new TempDir();
+        Directory.CreateDirectory(dir["Settings"]);
+        File.WriteAllText(dir["Settings/General.ini"], "[Acc]\r\nProxyPass=abc\r\nMap=3\r\n");
+        File.WriteAllText(dir["Settings/char.json"], "{\n  \"name\": \"An\",\n  \"password\": \"p@ss\",\n  \"captchaApiKey\": \"k-1\", \"level\": 9\n}");
+
+        var zip = new ZipArchive(new MemoryStream(FeedbackBundle.Build(dir["Logs"], dir["Settings"], DateTime.Now, "", out _)));
+        string Text(string name) => new StreamReader(zip.GetEntry(name)!.Open()).ReadToEnd();
+
+        Assert.Equal("[Acc]\nProxyPass=<ẩn>\nMap=3\n\n", Text("settings/General.ini"));
+        Assert.Equal("{\n  \"name\": \"An\",\n  \"password\": \"<ẩn>\",\n  \"captchaApiKey\": \"<ẩn>\", \"level\": 9\n}\n", Text("settings/char.json"));
+    }
+
     [Theory]
     [InlineData(10d, 13d, 9d, 11d)]     // lỗi đã qua nửa cửa sổ → lấy lỗi làm giữa
     [InlineData(10d, 10.5, 8.5, 10.5)]  // chưa qua nửa → kết thúc ở hiện tại

@@ -212,6 +212,37 @@ public class InstallDirDialogTests
         foreach (var f in Files) Assert.True(File.Exists(Path.Combine(from, f)), f);
     }
 
+    [Fact]
+    public void CancelWhileTargetIsCheckedKeepsDialogOpenAndMovesNothing()
+    {
+        using var reg = new SavedKey();
+        using var tmp = new TempDir();
+        string from = Install(tmp["A/CyvoBex"]);
+        bool open = false;
+        string? moved = "?";
+
+        Ui.Run(() =>
+        {
+            using var d = new InstallDirDialog(from, () => null, null);
+            d.Shown += async (_, _) =>
+            {
+                Get<TextBox>(d, "_target").Text = tmp["B"];
+                Get<Button>(d, "_move").PerformClick();   // Validate chạy nền
+                Get<Button>(d, "_cancel").PerformClick(); // bấm Hủy trước khi kiểm tra xong
+                await Ui.Until(() => Get<Button>(d, "_pick").Enabled || d.MovedTo != null);
+                open = d.Visible;
+                d.Close();
+            };
+            d.ShowDialog();
+            moved = d.MovedTo;
+        });
+
+        Assert.True(open);
+        Assert.Null(moved);
+        Assert.Empty(Directory.GetFiles(tmp["B"], "*", SearchOption.AllDirectories)); // Validate chỉ tạo thư mục rỗng
+        foreach (var f in Files) Assert.True(File.Exists(Path.Combine(from, f)), f);
+    }
+
     private static T Get<T>(Form f, string name) =>
         (T)typeof(InstallDirDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f)!;
 }

@@ -93,6 +93,21 @@ public class UiTests
         });
     }
 
+    [Fact]
+    public void LoadingAfterMessageWithoutBodyShowsItsText()
+    {
+        Ui.Run(() =>
+        {
+            using var form = new Form();
+            var state = new StateView();
+            form.Controls.Add(state);
+            form.Show();
+            state.ShowMessage("Không tải được danh sách server", null, true, "Thử lại");
+            state.ShowLoading("Đang tải danh sách server…");
+            Assert.Contains(All(state), c => c is Label { Text: "Đang tải danh sách server…", Visible: true });
+        });
+    }
+
     [Theory]
     [InlineData(null, "light")] // chưa có General.ini
     [InlineData("dark", "dark")]

@@ -209,9 +209,10 @@ internal sealed class InstallDirDialog : Form
         catch (Exception) { Status(LauncherStrings.InstallDirFail("đường dẫn không hợp lệ"), LauncherTheme.Danger); return; }
         _target.Text = to; Busy(true);
         Status("…", LauncherTheme.TextSub);
-        string? err = await Task.Run(() => InstallLocation.Validate(_from, to, out _));
-        if (err is not null) { Busy(false); Status(LauncherStrings.InstallDirFail(err), LauncherTheme.Danger); return; }
+        // _cts có từ lúc kiểm tra chỗ mới: Hủy / đóng cửa sổ lúc này cũng hủy lần chuyển thay vì đóng hộp thoại.
         _cts = new CancellationTokenSource();
+        string? err = await Task.Run(() => InstallLocation.Validate(_from, to, out _));
+        if (err is not null) { _cts = null; Busy(false); Status(LauncherStrings.InstallDirFail(err), LauncherTheme.Danger); return; }
         // Progress is created on the UI thread, so its callback runs there and may touch controls.
         // A zero Total gives 0, not NaN. For example, file 3 of 12 gives 0.25, which fills 100 px
         // of a 400 px bar.
@@ -219,7 +220,8 @@ internal sealed class InstallDirDialog : Form
         _progress = 0; _bar.Visible = true;
         try
         {
-            Left = await Task.Run(() => InstallLocation.Move(_from, to, prog, _cts.Token));
+            // Đã hủy trong lúc kiểm tra thì Task.Run không chạy Move, ném OperationCanceledException.
+            Left = await Task.Run(() => InstallLocation.Move(_from, to, prog, _cts.Token), _cts.Token);
             // _cts must be cleared before Close(), or the FormClosing handler would see a move
             // still running and refuse to close.
             MovedTo = to; _cts = null;

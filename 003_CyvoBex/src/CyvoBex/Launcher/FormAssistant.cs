@@ -147,6 +147,7 @@ internal sealed class FormAssistant : Form
             _log.Clear();
             ShowEmpty();
             MarkRecent();
+            MarkTopics();
             _input.Focus();
         };
         side.Controls.Add(_new);
@@ -657,6 +658,7 @@ internal sealed class FormAssistant : Form
             }
         });
         bl.ContextMenuStrip = menu;
+        bl.Disposed += (_, _) => menu.Dispose();
         row.Controls.Add(bl);
         _list.Controls.Add(row);
         _list.ScrollControlIntoView(row);

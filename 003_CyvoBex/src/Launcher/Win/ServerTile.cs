@@ -223,7 +223,7 @@ internal sealed class FlatBar : Control
         // This also hides small exact fills: on a 100 wide, 3 high track, any value under 4 shows
         // only the track.
         if (w < r.Height + 1) return;         // too narrow to round; only the track shows
-        var prev = g.Clip;
+        using var prev = g.Clip;
         // Clips to the track so a segment entering or leaving does not paint outside it; the
         // previous clip is restored afterwards.
         g.SetClip(new RectangleF(r.X, r.Y, r.Width + 1, r.Height + 1));

@@ -89,6 +89,8 @@ internal sealed class StateView : UserControl
     {
         _title.Visible = false;
         _body.Text = text;
+        // ShowMessage hides an empty body; the loading text must show again.
+        _body.Visible = !string.IsNullOrEmpty(text);
         _body.ForeColor = LauncherTheme.TextSub;
         // Any value above 100 selects FlatBar's moving segment.
         _bar.Value = 101;

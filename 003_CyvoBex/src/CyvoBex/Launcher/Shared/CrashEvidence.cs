@@ -114,12 +114,11 @@ internal static class CrashEvidence
         // query.
         var crash = LastBotCrash(since > seen ? since : seen.AddSeconds(1), until);
         if (crash == null) return null;
-        // The mark moves even when the gap rule below returns null. Example: mark 10:00, crash
-        // 10:20 gives null and mark 10:20; a crash at 10:45 is then 25 minutes after that and is
-        // skipped too.
+        // Crash cách lần đã gửi chưa tới ReportGapMin phút thì không đính lại. Mốc chỉ dời khi gửi: mốc 10:00,
+        // crash 10:20 bị bỏ qua, crash 10:45 vẫn được gửi.
+        if (seen != DateTime.MinValue && crash.Value - seen < TimeSpan.FromMinutes(ReportGapMin)) return null;
         MarkReported(installDir, crash.Value);                       // đánh dấu NGAY, trước khi trả về
-        // Crash cách lần đã gửi chưa tới ReportGapMin phút thì không đính lại.
-        return seen != DateTime.MinValue && crash.Value - seen < TimeSpan.FromMinutes(ReportGapMin) ? null : crash;
+        return crash;
     }
 
     /// <summary>Mốc crash đã gửi (lưu dạng số ticks trong file text).</summary>

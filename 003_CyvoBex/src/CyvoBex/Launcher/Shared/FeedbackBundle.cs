@@ -24,6 +24,8 @@ internal static class FeedbackBundle
     /// No anchors, so a key matches wherever one of these words appears in it.
     /// </summary>
     private static readonly Regex SecretKey = new(@"pass|pwd|token|secret|captcha\w*key|api_?key|webhook|proxy", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    // Cặp "key": giá trị trong file .json (chuỗi, số, true/false/null)
+    private static readonly Regex JsonPair = new(@"(""([^""\\]*)""\s*:\s*)(""(?:[^""\\]|\\.)*""|[^,{}\[\]\s]+)", RegexOptions.CultureInvariant);
     private static readonly Regex Stamp = new(@"^(\d{2}):(\d{2}):(\d{2})", RegexOptions.CultureInvariant);
     private static readonly string[] CrashCats = { "crash", "watchdog" };
 
@@ -339,8 +341,10 @@ internal static class FeedbackBundle
             var eq = l.IndexOf('=');
             // Only the part before the first '=' is tested, and any substring match hides the
             // value, so a key like "proxy_enabled" is hidden too. Lines with no '=' or a leading
-            // '=' pass unchanged.
+            // '=' skip this rule.
             if (eq > 0 && SecretKey.IsMatch(l.Substring(0, eq))) l = l.Substring(0, eq + 1) + "<ẩn>";
+            // JSON: mọi cặp "key": giá trị trên dòng, key bí mật thì giá trị thành "<ẩn>".
+            l = JsonPair.Replace(l, m => SecretKey.IsMatch(m.Groups[2].Value) ? m.Groups[1].Value + "\"<ẩn>\"" : m.Value);
             sb.Append(l).Append('\n');
         }
         return sb.ToString();
