@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace CyvoBex.Licensing;
 
-/// <summary>hub/v1/servers yan©▒t g×╕vdesi; bkz. [contract - PROTOCOL.md §1.5 / BUG.md C9].</summary>
+/// <summary>Thân trả lời của api/license/servers.</summary>
 public sealed record HubServersResponse(
     string Login,
     bool Licensed,
@@ -17,10 +17,10 @@ public sealed record HubServersResponse(
     string NoticeLink = null,
     string NoticeId = null);
 
-/// <summary>Bot bilme(yebilir)i s×╝r×╝m bilgisi; bkz. [contract - BUG.md §3.5 / C10].</summary>
+/// <summary>Thông tin một bản bot đã phát hành.</summary>
 public sealed record BotVersionInfo(string Version, DateTime PublishedAt, string Notes, long Size, string Sha256 = "", string Signature = "");
 
-/// <summary>[contract - BUG.md C7] server_id karakter/u\zunluk denetimi; bot ile hub ayn¬Φ kural zincirini paylaμ┼ƒμ▒r.</summary>
+/// <summary>Kiểm tra ký tự / độ dài của server_id; bot và hub dùng chung quy tắc này.</summary>
 public static class ServerIds
 {
     /// <summary>

@@ -20,7 +20,7 @@ internal sealed class HubSession
     private readonly SemaphoreSlim _op = new(1, 1);
     /// <summary>
     /// Five minutes between refreshes while online. With the ±15 s jitter in StartHeartbeat, each
-    /// wait is 285000 to 299999 ms, because Random.Next excludes its upper bound.
+    /// wait is 285000 to 314999 ms, because Random.Next excludes its upper bound.
     /// </summary>
     public const int HeartbeatMs = 300000;
 
@@ -329,8 +329,8 @@ internal sealed class HubSession
         }
     }
 
-    /// <summary>Called when <see cref="BotLauncher.LaunchCoreForServerAsync"/>
-    /// returned false after the hand-off: takes the session back from the bot and
+    /// <summary>Called when <see cref="FormLauncher.RunTile"/> could not start the bot
+    /// after the hand-off: takes the session back from the bot and
     /// resumes the heartbeat.</summary>
     public void HandOffFailed()
     {
