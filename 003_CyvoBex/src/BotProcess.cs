@@ -46,7 +46,7 @@ internal sealed class BotProcess(string installDir, IReadOnlyList<ECDsa> release
     private static extern bool AllowSetForegroundWindow(int processId);
 
     /// <summary>File chạy của bot trong thư mục cài.</summary>
-    public string ExePath => Path.Combine(_dir, "CyvoBex1.0.exe");
+    public string ExePath => Path.Combine(_dir, Updater.BotExe);
 
     public bool IsRunning() => Updater.BotRunning();
 
@@ -154,7 +154,7 @@ internal sealed class BotProcess(string installDir, IReadOnlyList<ECDsa> release
             {
                 // The process name must be the bot exe name without ".exe". A process started
                 // after the flag's last write cannot have written it.
-                if (!string.Equals(watchdog.ProcessName, Path.GetFileNameWithoutExtension("CyvoBex1.0.exe"),
+                if (!string.Equals(watchdog.ProcessName, Path.GetFileNameWithoutExtension(Updater.BotExe),
                         StringComparison.OrdinalIgnoreCase)
                     || watchdog.StartTime.ToUniversalTime() > File.GetLastWriteTimeUtc(wait))
                 {

@@ -466,7 +466,7 @@ internal sealed class FormLauncher : Form
     // Bot tắt và để lại update.request: cập nhật rồi mở lại đúng server đó
     private async Task RunUpdateRequest()
     {
-        string req = Path.Combine(_d.InstallDir, "update.request");
+        string req = Path.Combine(_d.InstallDir, BotProcess.UpdateRequestFile);
         if (_busyId != null || !File.Exists(req)) return;
         if (_botRunning)
         {
@@ -827,7 +827,7 @@ internal sealed class FormLauncher : Form
                 string? checkedV = justInstalled ? d.Version : installed?.ToString();
                 // Không có bot.manifest mà vẫn bị chặn: bản quá cũ, cài lại cũng không được
                 if ((justInstalled || BotVersionPolicy.Same(installed, _tooOldVersion))
-                    && !File.Exists(Path.Combine(_d.InstallDir, "bot.manifest")))
+                    && !File.Exists(Path.Combine(_d.InstallDir, ReleaseManifest.FileName)))
                 {
                     if (justInstalled) _tooOldVersion = d.Version;
                     Fail(s.Id, LauncherStrings.BotTooOld(_tooOldVersion!), Tone.Danger);
@@ -1003,7 +1003,7 @@ internal sealed class FormLauncher : Form
         _botPoll.Stop();
         try
         {
-            bool upd = File.Exists(Path.Combine(_d.InstallDir, "update.request"));
+            bool upd = File.Exists(Path.Combine(_d.InstallDir, BotProcess.UpdateRequestFile));
             bool quit = false; // bot tự thoát (nút đóng trong bot)
             foreach (string ceased in _running)
             {
@@ -1404,7 +1404,7 @@ internal sealed class FormLauncher : Form
     // Nhiều đường gọi (timer, Activated, khay…) — _selfUpdating giữ chỉ một lần kiểm tra chạy cùng lúc
     private void CheckSelfUpdate()
     {
-        if (!_d.SelfUpdate || !SelfUpdate.ShouldCheck(Environment.TickCount64, _selfUpdateAt, HubRefreshMs, _selfUpdating)) return;
+        if (!_d.SelfUpdate || !SelfUpdate.ShouldCheck(Environment.TickCount64, _selfUpdateAt, SelfUpdate.MinGapMs, _selfUpdating)) return;
         _selfUpdateAt = Environment.TickCount64;
         _selfUpdating = true;
         if (_servers != null) Render();

@@ -475,7 +475,7 @@ internal sealed class HubSession
             var rnd = new Random();
             // Interval for consecutive offline ticks, adjusted by
             // SessionStore.NextBackoff after each heartbeat.
-            var backoff = 60000;
+            var backoff = SessionStore.OfflineRetryMs;
             while (!cts.IsCancellationRequested)
             {
                 try

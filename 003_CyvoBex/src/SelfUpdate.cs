@@ -54,9 +54,9 @@ internal static class SelfUpdate
         // A leftover .old from an earlier swap can be deleted only once that process has exited,
         // so failures here are ignored.
         TryDelete(old);
-        string staged = Path.Combine(installDir, "CyvoBex.Launcher.new.exe");
-        string marker = Path.Combine(installDir, "launcher.path");
-        string sha = Path.Combine(installDir, "CyvoBex.Launcher.new.exe.sha256");
+        string staged = Path.Combine(installDir, Updater.NewLauncher);
+        string marker = Path.Combine(installDir, Updater.LauncherPathFile);
+        string sha = Path.Combine(installDir, Updater.NewLauncherSha);
         if (!File.Exists(staged) || !File.Exists(marker))
         {
             return Result.Gone;

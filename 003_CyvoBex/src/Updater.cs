@@ -47,8 +47,8 @@ internal sealed class Updater
     {
         // The default server is always yielded first. seen keeps it and any duplicate from being
         // yielded again, and invalid ids are dropped.
-        var seen = new HashSet<string>(StringComparer.Ordinal) { "tlbb-thanlong" };
-        yield return "tlbb-thanlong";
+        var seen = new HashSet<string>(StringComparer.Ordinal) { BotInstance.DefaultServerId };
+        yield return BotInstance.DefaultServerId;
         foreach (var s in KnownServers() ?? Array.Empty<string>())
             if (ServerIds.IsValid(s) && seen.Add(s)) yield return s;
     }

@@ -132,10 +132,10 @@ internal sealed class WhatsNewDialog : Form
         };
         box.Controls.Add(text);
         SideMenu.StyleRow(box, text, S(12));
-        box.Height = S(28);
+        box.Height = S(SideMenu.RowHeight);
         box.Click += (_, _) => Select(i);
         text.Click += (_, _) => Select(i);
-        list.RowStyles.Add(new RowStyle(SizeType.Absolute, S(28)));
+        list.RowStyles.Add(new RowStyle(SizeType.Absolute, S(SideMenu.RowHeight)));
         list.Controls.Add(box, 0, i);
         _rows.Add((box, text));
     }
