@@ -63,8 +63,7 @@ internal static class PackageSeal
                 // Anything shorter than nonce plus tag (28 bytes) cannot be an envelope, so it is
                 // skipped without a log entry.
                 if (env.Length < 28) continue;
-                int ctLen = env.Length - 28;
-                var plain = new byte[ctLen];
+                var plain = new byte[env.Length - 28];
                 using (var aes = new AesGcm(key, 16))
                     aes.Decrypt(env.AsSpan(0, 12), env.AsSpan(28), env.AsSpan(12, 16), plain, Aad(kv.Key, p));
                 var body = JsonSerializer.Deserialize<Body>(plain);

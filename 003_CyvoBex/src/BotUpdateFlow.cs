@@ -152,7 +152,7 @@ internal sealed class BotUpdateFlow(Updater up, string installDir)
         return null;
     }
 
-    /// <summary>Chuyển bộ cài vừa tải vào cache rồi chỉ giữ <see cref="BotUpdateFlow.CacheKeep"/>
+    /// <summary>Chuyển bộ cài vừa tải vào cache rồi chỉ giữ <see cref="CacheKeep"/>
     /// bản dùng gần nhất.</summary>
     private bool ToCache(string tmp, string version)
     {
@@ -165,7 +165,7 @@ internal sealed class BotUpdateFlow(Updater up, string installDir)
             File.SetLastWriteTimeUtc(path, DateTime.UtcNow);
             // The file just moved was touched, so it is always among the CacheKeep newest.
             foreach (var stale in new DirectoryInfo(_cacheDir).GetFiles("bot-*.zip")
-                         .OrderByDescending(f => f.LastWriteTimeUtc).Skip(BotUpdateFlow.CacheKeep))
+                         .OrderByDescending(f => f.LastWriteTimeUtc).Skip(CacheKeep))
             {
                 try { stale.Delete(); }
                 catch (IOException) { }

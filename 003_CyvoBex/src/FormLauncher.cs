@@ -436,7 +436,7 @@ internal sealed class FormLauncher : Form
             _fromCache = result.FromCache;
             _hubLoadedAt = Environment.TickCount64;
             if (versions.Ok) { _versions = versions.Value; _versionsAt = Environment.TickCount64; }
-            else if (!versions.Unreachable) _versions = System.Array.Empty<BotVersionInfo>(); // máy chủ không có danh sách bản bot
+            else if (!versions.Unreachable) _versions = Array.Empty<BotVersionInfo>(); // máy chủ không có danh sách bản bot
             CheckPin();
 
             RefreshBot();
@@ -817,8 +817,7 @@ internal sealed class FormLauncher : Form
             }
 
             Busy(s.Id, "Đang mở bot…", 101);
-            string launchId = s.Id;
-            try { await Task.Run(() => _d.Bot.Launch(launchId)); }
+            try { await Task.Run(() => _d.Bot.Launch(s.Id)); }
             catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223) { _session.HandOffFailed(); Fail(s.Id, "Cần quyền quản trị — bấm lại ô để thử", Tone.Danger, FixGuide.NeedAdmin); return; }
             catch (BotTamperedException tc)
             {
@@ -1389,8 +1388,7 @@ internal sealed class FormLauncher : Form
         string url = _d.WebUrl.TrimEnd('/') + path;
         if (_servers != null && (path == "/account" || path == "/pricing"))
         {
-            string? link = await _session.WebLinkAsync(path);
-            url = link ?? url; // không lấy được link đăng nhập sẵn thì mở trang thường
+            url = await _session.WebLinkAsync(path) ?? url; // không lấy được link đăng nhập sẵn thì mở trang thường
         }
         try
         {

@@ -415,7 +415,7 @@ internal sealed class HubSession
         // may call back into LoginAsync, which re-takes this and would
         // deadlock the heartbeat.
         string? dead = null;
-        CyvoBex.Licensing.SessionResponse? fresh = null;
+        SessionResponse? fresh = null;
         await _op.WaitAsync();
         try
         {

@@ -18,6 +18,4 @@ internal sealed class BotTamperedException(string message) : LauncherException(m
 /// Size, Sha256 and Signature are carried as given. The record itself does no validation.
 /// </summary>
 internal sealed record ReleaseInfo(
-    string Kind, string Version, long Size, string Sha256, string Signature, string Url, string Notes)
-{
-}
+    string Kind, string Version, long Size, string Sha256, string Signature, string Url, string Notes);

@@ -478,7 +478,6 @@ internal sealed class FormAssistant : Form
         _list.Controls.Add(new Label { Text = AssistantStrings.Suggest(AssistantStrings.TopicNames[_topic]), AutoSize = true, ForeColor = UiColors.TextSub, BackColor = UiColors.Background, Margin = new Padding(0, 0, 0, 6) });
         foreach (var q in AssistantStrings.TopicQuestions[_topic])
         {
-            var qq = q;
             var b = UiButtons.Secondary(q);
             b.TextAlign = ContentAlignment.MiddleLeft;
             b.Padding = new Padding(8, 0, 8, 0);
@@ -492,7 +491,7 @@ internal sealed class FormAssistant : Form
             {
                 // Puts the suggestion into the input and sends it through the normal path.
                 if (_busy || _blocked) return;
-                _input.Text = qq;
+                _input.Text = q;
                 await SendAsync();
             };
             _list.Controls.Add(b);
@@ -683,7 +682,6 @@ internal sealed class FormAssistant : Form
         // 1 means useful and −1 means not right.
         foreach (var v in new[] { 1, -1 })
         {
-            var val = v;
             var k = ki(v > 0 ? "Hữu ích" : "Chưa đúng");
             k.Cursor = Cursors.Hand;
             // Rê chuột vào thì đổi màu.
@@ -700,7 +698,7 @@ internal sealed class FormAssistant : Form
                 {
                     try
                     {
-                        r = await Task.Run(() => _client.RateAsync(_o.Token?.Invoke(), answerId, val));
+                        r = await Task.Run(() => _client.RateAsync(_o.Token?.Invoke(), answerId, v));
                     }
                     catch (Exception ex)
                     {

@@ -67,10 +67,8 @@ internal sealed class LoginView : UserControl
         _modeLink.LinkClicked += (_, _) => ToggleCode();
 
         _remember.Text = "Ghi nhớ đăng nhập"; _remember.AutoSize = true; _remember.Checked = true;
-        _remember.Margin = new Padding(0, LauncherTheme.S(8), 0, 0);
         LauncherTheme.Check(_remember);
-        // This margin replaces the one set above. Its right gap separates the box from
-        // _rememberPw.
+        // The right gap separates the box from _rememberPw.
         _remember.Margin = new Padding(0, 0, LauncherTheme.S(16), 0);
         // Ghi nhớ *mật khẩu* tách riêng khỏi ghi nhớ phiên, chỉ bật được khi ghi
         // nhớ phiên đang bật.

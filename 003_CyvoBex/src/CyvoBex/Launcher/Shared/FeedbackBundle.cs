@@ -51,9 +51,7 @@ internal static class FeedbackBundle
             // is returned above the cap.
             if (zip.Length <= MaxZipBytes) break;
         }
-        var span = Span(now, window, incident);
-        var from = span.from;
-        var to = span.to;
+        var (from, to) = Span(now, window, incident);
 
         var keep = new List<FileInfo>();
         // The dump loop starts from the window zip chosen above. Each dump is tried on its own, so

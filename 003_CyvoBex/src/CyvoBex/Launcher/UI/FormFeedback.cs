@@ -376,6 +376,6 @@ internal sealed class FormFeedback : Form
         /// <summary>Chữ điền sẵn vào ô nội dung. Null = trống.</summary>
         public string? Message;
         public Action<string>? Log;
-        public System.Drawing.Icon? Icon;
+        public Icon? Icon;
     }
 }
