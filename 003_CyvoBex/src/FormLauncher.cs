@@ -30,7 +30,7 @@ internal sealed class FormLauncher : Form
     private readonly System.Windows.Forms.Timer _hubRefresh = new() { Interval = HubBurstMs };
     // Thời gian còn lại tự đổi theo đồng hồ (1s, tại chỗ); gói/server làm mới âm thầm (120s thường,
     // burst 20s trong 5 phút mua)
-    private bool _botRunning => _running.Count > 0;
+    private bool AnyBotRunning => _running.Count > 0;
 
     private const int HubRefreshMs = 120_000, HubBurstMs = 20_000, HubBurstWindowMs = 300_000, HubActivateMs = 30_000;
     private long _hubLoadedAt, _hubBurstUntil;
@@ -272,7 +272,7 @@ internal sealed class FormLauncher : Form
         }
         else _hub.SetTheme(_theme); // cùng bộ màu → chỉ cập nhật ô chọn
         RefreshBot();
-        if (_botRunning)
+        if (AnyBotRunning)
             SetStatus("Bot áp dụng giao diện mới ở lần mở sau", Tone.Sub);
     }
 
@@ -440,7 +440,7 @@ internal sealed class FormLauncher : Form
             CheckPin();
 
             RefreshBot();
-            if (_botRunning)
+            if (AnyBotRunning)
             {
                 _botPoll.Start();
             }
@@ -468,7 +468,7 @@ internal sealed class FormLauncher : Form
     {
         string req = Path.Combine(_d.InstallDir, BotProcess.UpdateRequestFile);
         if (_busyId != null || !File.Exists(req)) return;
-        if (_botRunning)
+        if (AnyBotRunning)
         {
             string? wanted = null;
             try { wanted = File.ReadAllText(req).Trim(); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* đọc lỗi thì bỏ qua */ }
@@ -578,7 +578,7 @@ internal sealed class FormLauncher : Form
         if (_group != null && !groups.Contains(_group)) _group = null;
         _hub.SetGroups(groups, _group);
 
-        if (_botRunning)
+        if (AnyBotRunning)
             _hub.SetBanner(LauncherStrings.BannerBotRunning(string.Join(", ", _running.Select(NameOf))), Tone.Accent, "Mở bot");
         else if (!licensed && _servers.PendingGifts > 0 && !_fromCache)
             _hub.SetBanner(LauncherStrings.BannerGifts(_servers.PendingGifts), Tone.Accent, "Nhận quà");
@@ -664,9 +664,9 @@ internal sealed class FormLauncher : Form
         }
         else items.Add(installed != null ? LauncherStrings.Installed(installed.ToString(3)) : "Chưa cài");
 
-        bool busy = _botRunning || _busyId != null;
+        bool busy = AnyBotRunning || _busyId != null;
         _hub.SetVersions(items, active, !busy && latest != null,
-            _botRunning ? "Đóng bot để đổi phiên bản" : note);
+            AnyBotRunning ? "Đóng bot để đổi phiên bản" : note);
     }
 
     private void RenderStatus()
@@ -768,7 +768,7 @@ internal sealed class FormLauncher : Form
                 var forced = BotVersionPolicy.Find(_versions, installed.ToString());
                 if (forced != null) d = new VersionDecision(VersionAction.Install, forced.Version);
             }
-            if (d.Action == VersionAction.Install && _botRunning && installed != null)
+            if (d.Action == VersionAction.Install && AnyBotRunning && installed != null)
             {
                 // Bot khác đang chạy: không cài đè, mở bằng bản đã cài
                 LicenseLog.Write("launcher", "bot " + string.Join(",", _running) + " đang chạy → mở " + s.Id + " bằng bản đã cài " + installed + ", chưa cài " + d.Version);
@@ -819,7 +819,7 @@ internal sealed class FormLauncher : Form
             Busy(s.Id, "Đang mở bot…", 101);
             try { await Task.Run(() => _d.Bot.Launch(s.Id)); }
             catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223) { _session.HandOffFailed(); Fail(s.Id, "Cần quyền quản trị — bấm lại ô để thử", Tone.Danger, FixGuide.NeedAdmin); return; }
-            catch (BotTamperedException tc)
+            catch (BotTamperedException ex)
             {
                 // File bot khác bản phát hành: cài lại là khỏi
                 _session.HandOffFailed();
@@ -834,7 +834,7 @@ internal sealed class FormLauncher : Form
                 }
                 _forceReinstall = true; // lần mở sau phải cài lại
                 bool retry = BotVersionPolicy.Find(_versions, checkedV) != null;
-                Fail(s.Id, retry ? tc.Message : "File bot đã bị thay đổi so với bản phát hành — cần mạng để cài lại: chuột phải khay ▸ Sửa lỗi cài đặt bot", Tone.Danger, tc.Fix);
+                Fail(s.Id, retry ? ex.Message : "File bot đã bị thay đổi so với bản phát hành — cần mạng để cài lại: chuột phải khay ▸ Sửa lỗi cài đặt bot", Tone.Danger, ex.Fix);
                 return;
             }
             catch (Exception ex) { _session.HandOffFailed(); Fail(s.Id, LauncherStrings.LaunchFailed(ex.Message), Tone.Danger); return; }
@@ -883,7 +883,7 @@ internal sealed class FormLauncher : Form
             if (d.Action == VersionAction.Install)
             {
                 RefreshBot();
-                if (_botRunning) throw new LauncherException("Bot đang chạy — tắt bot rồi chọn lại ở khay", true, FixGuide.BotRunning);
+                if (AnyBotRunning) throw new LauncherException("Bot đang chạy — tắt bot rồi chọn lại ở khay", true, FixGuide.BotRunning);
                 await InstallFromTray(BotVersionPolicy.Find(_versions, d.Version)!);
                 SetStatus(LauncherStrings.BotUpdated(d.Version), Tone.Success);
             }
@@ -905,7 +905,7 @@ internal sealed class FormLauncher : Form
         ShowFromTray();
         if (_servers == null || _busyId != null || _flow.Installing) return;
         RefreshBot();
-        if (_botRunning) { SetStatus("Bot đang chạy — tắt bot rồi chọn lại ở khay", Tone.Warning, FixGuide.BotRunning); return; }
+        if (AnyBotRunning) { SetStatus("Bot đang chạy — tắt bot rồi chọn lại ở khay", Tone.Warning, FixGuide.BotRunning); return; }
         Busy(TrayBusyId, null, -1);
         SetStatus("Đang sửa lỗi cài đặt bot…", Tone.Sub);
         try
@@ -976,21 +976,21 @@ internal sealed class FormLauncher : Form
     private async Task PollBot()
     {
         if (_exitHandling) return;
-        var now = new HashSet<string>(_d.Bot.RunningServers(), StringComparer.Ordinal);
-        bool launching = _launchedId != null && !now.Contains(_launchedId)
+        var runningNow = new HashSet<string>(_d.Bot.RunningServers(), StringComparer.Ordinal);
+        bool launching = _launchedId != null && !runningNow.Contains(_launchedId)
             && Environment.TickCount64 - _launchedAt < 60000;
-        if (launching) now.Add(_launchedId!); // tiến trình vừa khởi động chưa hiện — đừng tưởng bot đã tắt
-        else if (_launchedId != null && now.Contains(_launchedId)) _launchedId = null;
+        if (launching) runningNow.Add(_launchedId!); // tiến trình vừa khởi động chưa hiện — đừng tưởng bot đã tắt
+        else if (_launchedId != null && runningNow.Contains(_launchedId)) _launchedId = null;
 
         // Còn bot chạy: chỉ cập nhật danh sách, bot nào vừa tắt thì xử lý
-        if (now.Count > 0)
+        if (runningNow.Count > 0)
         {
-            if (!now.SetEquals(_running))
+            if (!runningNow.SetEquals(_running))
             {
-                bool gone = _running.Any(x => !now.Contains(x));
-                foreach (string x in _running.Where(x => !now.Contains(x)))
+                bool gone = _running.Any(x => !runningNow.Contains(x));
+                foreach (string x in _running.Where(x => !runningNow.Contains(x)))
                     if (!BotProcess.ConsumeQuitSignal(_d.InstallDir, x)) AutoCrashReport(x);
-                _running = now;
+                _running = runningNow;
                 Render();
                 if (gone) await RunUpdateRequest();
             }
@@ -1012,9 +1012,9 @@ internal sealed class FormLauncher : Form
             }
 
             _launchedId = null;
-            bool why = await _session.OnBotExitedAsync(_cts.Token, upd || quit);
+            bool signedIn = await _session.OnBotExitedAsync(_cts.Token, upd || quit);
             if (IsDisposed) return;
-            if (!why)
+            if (!signedIn)
             {
                 _running.Clear();
                 ShowLogin(null);
@@ -1023,7 +1023,7 @@ internal sealed class FormLauncher : Form
             }
 
             RefreshBot();
-            if (_botRunning) // có bot mới chạy trong lúc chờ
+            if (AnyBotRunning) // có bot mới chạy trong lúc chờ
             {
                 _botPoll.Start();
                 Render();
@@ -1137,7 +1137,7 @@ internal sealed class FormLauncher : Form
     {
         if (_busyId != null) return;
         RefreshBot();
-        if (_botRunning && !await CloseBotForLogout()) return;
+        if (AnyBotRunning && !await CloseBotForLogout()) return;
         _hub.SetAccount(_servers?.Login ?? _session.Email, LauncherStrings.PlanLine(_servers?.Plan, _servers?.DaysLeft, _servers?.Licensed ?? false, null), Tone.Sub, false, null);
         _d.Cred?.MarkSignedOut(); // đăng xuất thì lần mở sau không tự đăng nhập lại
         await _session.LogoutAsync();
@@ -1167,7 +1167,7 @@ internal sealed class FormLauncher : Form
         while (_d.Bot.IsRunning() && Environment.TickCount64 < end) await Task.Delay(300);
         _exitHandling = false;
         RefreshBot();
-        if (!_botRunning) return true;
+        if (!AnyBotRunning) return true;
         _botPoll.Start();
         Show(_hub);
         SetStatus("Bot chưa đóng được — đóng bot bằng tay rồi đăng xuất lại", Tone.Warning);
@@ -1293,9 +1293,9 @@ internal sealed class FormLauncher : Form
     // Chuyển thư mục cài đặt: khoá khi bot chạy hoặc đang cài
     private void MoveInstallDir()
     {
-        using var dialog = new InstallDirDialog(_d.InstallDir, () => (_botRunning || _d.Bot.IsRunning()) ? "Đóng bot trước khi chuyển" : (_flow.Installing || _busyId != null) ? "Đang tải / cài bot — chờ xong rồi chuyển" : null, Icon, false);
+        using var dialog = new InstallDirDialog(_d.InstallDir, () => (AnyBotRunning || _d.Bot.IsRunning()) ? "Đóng bot trước khi chuyển" : (_flow.Installing || _busyId != null) ? "Đang tải / cài bot — chờ xong rồi chuyển" : null, Icon, false);
         if (dialog.ShowDialog(this) != DialogResult.OK || dialog.MovedTo == null) return;
-        LicenseLog.Write("launcher", "đã chuyển thư mục cài " + _d.InstallDir + " → " + dialog.MovedTo + (dialog.Left > 0 ? " (còn " + dialog.Left + " file ở chỗ cũ — dọn lần mở sau)" : ""));
+        LicenseLog.Write("launcher", "đã chuyển thư mục cài " + _d.InstallDir + " → " + dialog.MovedTo + (dialog.FilesLeft > 0 ? " (còn " + dialog.FilesLeft + " file ở chỗ cũ — dọn lần mở sau)" : ""));
         _cts.Cancel(); // nền chạy trên thư mục cũ: dừng lại rồi mở lại từ chỗ mới
         RestartExe = Environment.ProcessPath;
         RestartMoved = true;
@@ -1306,7 +1306,7 @@ internal sealed class FormLauncher : Form
 
     private async Task Uninstall()
     {
-        if (_botRunning || _d.Bot.IsRunning())
+        if (AnyBotRunning || _d.Bot.IsRunning())
         {
             SetStatus("Đóng bot trước khi gỡ cài đặt", Tone.Warning);
             return;
@@ -1347,7 +1347,7 @@ internal sealed class FormLauncher : Form
 
     private void OnBannerAction()
     {
-        if (_botRunning) foreach (var id in _running) _d.Bot.BringToFront(id);
+        if (AnyBotRunning) foreach (var id in _running) _d.Bot.BringToFront(id);
         else if (_servers?.PendingGifts > 0 && !_fromCache) OpenWeb("/account");
         else if (_servers != null && !_servers.Licensed) OpenWeb("/pricing");
         else if (_servers?.PendingGifts == 0 && NoticeOn)

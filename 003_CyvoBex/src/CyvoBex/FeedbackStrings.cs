@@ -93,7 +93,7 @@ internal static class FeedbackStrings
 
     // Bug categories by bot feature.
     // Categories with an extra describe what to attach besides logs+settings.
-    public static readonly (string Label, string Key, string? Attach, string? AttachText)[] BotCategories = {
+    public static readonly (string Label, string Key, string? Topic, string? Tip)[] BotCategories = {
         ("Đăng nhập / vào game", "bug", null, null),
         ("Vượt log (mở nhiều client)", "bug", "vuotlog", "Kèm thêm file chặn số client của game và log Fake MAC."),
         ("Captcha", "bug", "captcha", "Kèm thêm ảnh captcha bot chụp được quanh lúc lỗi."),

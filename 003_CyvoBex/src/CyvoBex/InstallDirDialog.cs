@@ -31,8 +31,8 @@ internal sealed class InstallDirDialog : Form
 
     public string? MovedTo { get; private set; }
 
-    /// <summary>Cooldown left (s) — 0 on a first-run pick, where nothing was left behind.</summary>
-    public int Left { get; private set; }
+    /// <summary>Files the move left at the old place — 0 on a first-run pick, where nothing was left behind.</summary>
+    public int FilesLeft { get; private set; }
 
     /// <summary>The folder the first run was pointed at (first run only).</summary>
     public string? ChosenDir { get; private set; }
@@ -66,28 +66,28 @@ internal sealed class InstallDirDialog : Form
         int r = 0;
         // Only column 0 adds a row style. A spanning control or a column-1 control ends the row,
         // so _target (column 0, no span) and _pick (column 1) share one row.
-        void ig(Control c, bool span = true, int col = 0) { if (col == 0) root.RowStyles.Add(new RowStyle(SizeType.AutoSize)); root.Controls.Add(c, col, r); if (span) root.SetColumnSpan(c, 2); if (span || col == 1) r++; }
+        void AddRow(Control c, bool span = true, int col = 0) { if (col == 0) root.RowStyles.Add(new RowStyle(SizeType.AutoSize)); root.Controls.Add(c, col, r); if (span) root.SetColumnSpan(c, 2); if (span || col == 1) r++; }
 
         if (!firstRun)
         {
-            ig(Caption("Hiện tại", 0));
+            AddRow(Caption("Hiện tại", 0));
             Wrap(_current, LauncherTheme.Text); _current.Text = installDir; _current.Margin = new Padding(0, 0, 0, S(2));
-            ig(_current);
+            AddRow(_current);
             Wrap(_usage, LauncherTheme.TextSub); _usage.Text = "…";
-            ig(_usage);
+            AddRow(_usage);
         }
 
-        ig(Caption(firstRun ? "Cài bot vào" : "Chuyển tới", firstRun ? 0 : 12));
+        AddRow(Caption(firstRun ? "Cài bot vào" : "Chuyển tới", firstRun ? 0 : 12));
         _target.BorderStyle = BorderStyle.FixedSingle; _target.Font = UiFonts.Body; _target.Anchor = AnchorStyles.Left | AnchorStyles.Right; _target.Margin = new Padding(0, 0, S(8), 0);
         LauncherTheme.Input(_target);
         _target.TextChanged += (_, _) => ShowFree();
-        ig(_target, false);
+        AddRow(_target, false);
 
         _pick.Margin = new Padding(0); _pick.Anchor = AnchorStyles.Left;
         _pick.Click += (_, _) => Pick();
-        ig(_pick, false, 1);
+        AddRow(_pick, false, 1);
         Wrap(_free, LauncherTheme.TextSub); _free.Margin = new Padding(0, S(4), 0, 0); _free.Visible = false;
-        ig(_free);
+        AddRow(_free);
 
         var hint = new Label();
         Wrap(hint, LauncherTheme.TextSub);
@@ -95,21 +95,21 @@ internal sealed class InstallDirDialog : Form
             ? "Bot, cài đặt và log nằm trong thư mục này. Đổi sau được ở Tùy chọn ▸ Thư mục cài đặt."
             : "Chép bot, cài đặt và log sang chỗ mới rồi xoá chỗ cũ. Launcher tự mở lại sau khi chuyển; game không bị tắt.";
         hint.Margin = new Padding(0, S(12), 0, 0);
-        ig(hint);
+        AddRow(hint);
 
         Wrap(_status, LauncherTheme.TextSub); _status.Margin = new Padding(0, S(12), 0, S(4)); _status.Visible = false;
-        ig(_status);
+        AddRow(_status);
         _bar.Height = S(4); _bar.Dock = DockStyle.Fill; _bar.Margin = new Padding(0); _bar.Visible = false; _bar.BackColor = LauncherTheme.Border;
         // Nothing is drawn while _progress is at or below 0, including the initial -1. Values
         // above 1 are clamped so the fill never overruns the bar.
         _bar.Paint += (s, e) => { if (_progress > 0) using (var f = new SolidBrush(LauncherTheme.Accent)) e.Graphics.FillRectangle(f, 0, 0, (int)(_bar.Width * Math.Min(1, _progress)), _bar.Height); };
-        ig(_bar);
+        AddRow(_bar);
 
         var actions = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Dock = DockStyle.Fill, Margin = new Padding(0, S(16), 0, 0), BackColor = LauncherTheme.Bg };
         _move.Margin = new Padding(0); _cancel.Margin = new Padding(0, 0, S(8), 0);
         // With RightToLeft, the control added first (_move) ends up rightmost.
         actions.Controls.Add(_move); actions.Controls.Add(_cancel);
-        ig(actions);
+        AddRow(actions);
         if (firstRun)
         {
             _move.Text = "Cài vào đây";
@@ -221,7 +221,7 @@ internal sealed class InstallDirDialog : Form
         try
         {
             // Đã hủy trong lúc kiểm tra thì Task.Run không chạy Move, ném OperationCanceledException.
-            Left = await Task.Run(() => InstallLocation.Move(_from, to, prog, _cts.Token), _cts.Token);
+            FilesLeft = await Task.Run(() => InstallLocation.Move(_from, to, prog, _cts.Token), _cts.Token);
             // _cts must be cleared before Close(), or the FormClosing handler would see a move
             // still running and refuse to close.
             MovedTo = to; _cts = null;

@@ -674,7 +674,7 @@ internal sealed class FormAssistant : Form
         // An answer that is already rated shows its result and the code without buttons.
         if (rating != 0)
         {
-            bar.Controls.Add(ki(AssistantStrings.Rated(rating)));
+            bar.Controls.Add(NoteLabel(AssistantStrings.Rated(rating)));
             bar.Controls.Add(code);
             row.Controls.Add(bar);
             return;
@@ -682,7 +682,7 @@ internal sealed class FormAssistant : Form
         // 1 means useful and −1 means not right.
         foreach (var v in new[] { 1, -1 })
         {
-            var k = ki(v > 0 ? "Hữu ích" : "Chưa đúng");
+            var k = NoteLabel(v > 0 ? "Hữu ích" : "Chưa đúng");
             k.Cursor = Cursors.Hand;
             // Rê chuột vào thì đổi màu.
             k.MouseEnter += (_, _) => k.ForeColor = UiColors.Text;
@@ -711,7 +711,7 @@ internal sealed class FormAssistant : Form
                 var ok = r.Ok;
                 if (!ok) _o.Log?.Invoke("Trợ lý: gửi đánh giá lỗi: " + (r.Error?.Message ?? r.Status.ToString()));
                 bar.Controls.Clear();
-                bar.Controls.Add(ki(ok ? "Đã ghi nhận, cảm ơn bạn" : "Không gửi được đánh giá"));
+                bar.Controls.Add(NoteLabel(ok ? "Đã ghi nhận, cảm ơn bạn" : "Không gửi được đánh giá"));
                 bar.Controls.Add(code);
                 bar.Enabled = true;
             };
@@ -836,7 +836,7 @@ internal sealed class FormAssistant : Form
     }
 
     // Chữ nhỏ dưới bubble.
-    internal static Label ki(string text)
+    internal static Label NoteLabel(string text)
         => new() { Text = text, AutoSize = true, ForeColor = UiColors.TextSub, BackColor = UiColors.Background, Margin = new Padding(0, 0, 12, 0) };
 
     /// <summary>Dòng chọn ở sidebar — tự vẽ chữ một dòng, dài thì cắt bằng dấu ….</summary>

@@ -190,7 +190,7 @@ internal sealed class WhatsNewDialog : Form
         var none = lines.Count == 0;
         // Empty or missing notes show one placeholder line in the secondary text colour.
         if (none) lines.Add((NoteKind.Text, empty));
-        var headed = true; // tiêu đề đầu tiên không cách thêm ở trên.
+        var firstHeading = true; // tiêu đề đầu tiên không cách thêm ở trên.
         foreach (var (kind, text) in lines)
         {
             // Each parsed line gets its own auto-sized row. RowCount is incremented first so the
@@ -213,8 +213,8 @@ internal sealed class WhatsNewDialog : Form
                 if (kind == NoteKind.Heading)
                 {
                     label.Font = UiFonts.Heading; // cỡ lớn hơn, không cần in đậm vẫn phân tách rõ.
-                    label.Margin = new Padding(0, headed ? 0 : S(12), 0, S(4));
-                    headed = false;
+                    label.Margin = new Padding(0, firstHeading ? 0 : S(12), 0, S(4));
+                    firstHeading = false;
                 }
                 else
                 {

@@ -420,8 +420,8 @@ internal sealed class HubView : UserControl
         if (w <= 0) return;
         foreach (var l in new[] { _hot, _versionNote, _status, _fix }) l.MaximumSize = new Size(w, 0);
         // Visible còn false khi view chưa hiện, nên xét theo chữ của nút.
-        var button = _bannerAction.Text.Length > 0 ? _bannerAction.Width + _bannerAction.Margin.Horizontal : 0;
-        _bannerText.MaximumSize = new Size(Math.Max(S(80), w - _banner.Padding.Horizontal - button), 0);
+        var buttonWidth = _bannerAction.Text.Length > 0 ? _bannerAction.Width + _bannerAction.Margin.Horizontal : 0;
+        _bannerText.MaximumSize = new Size(Math.Max(S(80), w - _banner.Padding.Horizontal - buttonWidth), 0);
         _command.MaximumSize = new Size(Math.Max(S(80), w - _copy.Width - S(8)), 0);
         _emptyBody.MaximumSize = new Size(Math.Min(S(280), w), 0);
     }

@@ -122,11 +122,11 @@ internal static class FeedbackBundle
                 + (causes.Count > 0 ? Environment.NewLine + "Văng trong khoảng này (Windows Event Log):" + Environment.NewLine
                     + string.Join(Environment.NewLine, causes.Select(c => "  " + c)) + Environment.NewLine : ""));
             if (evidence.Count > 0) Add(zip, "logs/windows_events.txt", CrashEvidence.Full(evidence));
-            var launcherLog = launcherDir == null ? null : Path.Combine(launcherDir, "error.txt");
+            var errorLog = launcherDir == null ? null : Path.Combine(launcherDir, "error.txt");
             // Files not written since the window start are skipped without being read.
-            if (launcherLog != null && File.Exists(launcherLog) && File.GetLastWriteTime(launcherLog) >= from)
+            if (errorLog != null && File.Exists(errorLog) && File.GetLastWriteTime(errorLog) >= from)
             {
-                var text = DatedWindow(Read(launcherLog), from, to);
+                var text = DatedWindow(Read(errorLog), from, to);
                 if (text.Length > 0) Add(zip, "logs/error.txt", text);
             }
             if (!string.IsNullOrEmpty(state)) Add(zip, "state.txt", state);
@@ -148,12 +148,12 @@ internal static class FeedbackBundle
                         if (text.Length > 0) Add(zip, "logs/" + Path.GetFileName(file), text);
                     }
             }
-            var dataErr = dllLogDir == null ? null : Path.Combine(dllLogDir, "soltevo_lua.log");
-            if (dataErr != null && File.Exists(dataErr) && File.GetLastWriteTime(dataErr) >= from)
+            var luaLog = dllLogDir == null ? null : Path.Combine(dllLogDir, "soltevo_lua.log");
+            if (luaLog != null && File.Exists(luaLog) && File.GetLastWriteTime(luaLog) >= from)
             {
                 // The file's last-write date is used as its day, so lines written on earlier days
                 // are dated as if they were on that date.
-                var text = Window(Read(dataErr), File.GetLastWriteTime(dataErr).Date, from, to);
+                var text = Window(Read(luaLog), File.GetLastWriteTime(luaLog).Date, from, to);
                 if (text.Length > 0) Add(zip, "logs/soltevo_lua.log", text);
             }
             if (dllLogDir != null && Directory.Exists(dllLogDir))
@@ -169,10 +169,10 @@ internal static class FeedbackBundle
                     Add(zip, "settings/" + Path.GetFileName(p), Redact(Read(p)));
             if (launcherDir != null)
             {
-                var current = Path.Combine(launcherDir, "Logs", "launcher.log");
-                if (File.Exists(current) && File.GetLastWriteTime(current) >= from)
+                var launcherLog = Path.Combine(launcherDir, "Logs", "launcher.log");
+                if (File.Exists(launcherLog) && File.GetLastWriteTime(launcherLog) >= from)
                 {
-                    var text = DatedWindow(Read(current), from, to);
+                    var text = DatedWindow(Read(launcherLog), from, to);
                     if (text.Length > 0) Add(zip, "logs/launcher.log", text);
                 }
                 var conf = Path.Combine(launcherDir, "Settings", "launcher.json");
@@ -256,13 +256,12 @@ internal static class FeedbackBundle
     }
 
     // Log theo ngày: <cat>_yyyy_MM_dd.log hoặc <cat>_yyyy_MM_dd_<số>.log, xếp theo lần ghi cuối
-    internal static List<(string file, DateTime day)> LogFiles(string dir, string cat, DateTime from, DateTime now)
+    internal static List<(string file, DateTime day)> LogFiles(string dir, string cat, DateTime from, DateTime to)
     {
         var hits = new List<(string file, DateTime day, DateTime last)>();
         // The loop walks each calendar day in the span, and that day is passed on so Window can
-        // turn HH:mm:ss into a full time. The last parameter receives the window end, not always
-        // the current time.
-        for (var d = from.Date; d <= now.Date; d = d.AddDays(1))
+        // turn HH:mm:ss into a full time.
+        for (var d = from.Date; d <= to.Date; d = d.AddDays(1))
         {
             var stamp = d.ToString("yyyy_MM_dd");
             foreach (var f in Directory.GetFiles(dir, cat + "_" + stamp + "*.log"))
