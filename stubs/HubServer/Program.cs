@@ -1,5 +1,5 @@
 // Thay cho hub CyvoBex (máy chủ license / cập nhật / góp ý) — máy chủ thật không có trong repo.
-// Chỉ các endpoint launcher gọi lúc chạy; JSON theo hợp đồng của 001 với SignedEnvelope.Json.
+// Chỉ các endpoint launcher gọi lúc chạy; JSON theo hợp đồng của CyvoBex.Licensing với SignedEnvelope.Json.
 // Tài khoản, server, thông báo, các bản bot đọc từ hub.json; góp ý nhận được ghi vào data/.
 // Gói luôn từ chối: mọi phiên, token và danh sách server đều Licensed=false (lý do "expired"),
 // không feature; chọn server và Trợ lý trả 403. Không giữ khoá phát hành → bản bot không có chữ ký.
