@@ -1,6 +1,6 @@
 namespace CyvoBex.Licensing;
 
-/// <summary>Wynik wywołania API: sukces (2xx) albo błąd ze statusem i odpowiedzią.</summary>
+/// <summary>Kết quả gọi API: thành công (2xx) hoặc lỗi kèm mã trạng thái và thân trả lời.</summary>
 public sealed record ApiResult<T>(T? Value, int Status, ErrorResponse? Error) where T : class
 {
     public bool Ok => Value is not null;

@@ -1,6 +1,6 @@
 namespace CyvoBex.Licensing;
 
-/// <summary>Kontrakt klienta licencyjnego.</summary>
+/// <summary>Hợp đồng của client giấy phép.</summary>
 public interface ILicenseApi
 {
     Task<ApiResult<SessionResponse>> ActivateAsync(ActivateRequest request, CancellationToken ct = default);
@@ -12,9 +12,9 @@ public interface ILicenseApi
     Task<ApiResult<HubServersResponse>> GetServersAsync(string token, string hwid, CancellationToken ct = default);
     Task<ApiResult<BotVersionInfo[]>> GetBotVersionsAsync(CancellationToken ct = default);
 
-    /// <summary>Link do panelu WWW.</summary>
+    /// <summary>Link tới trang web của tài khoản.</summary>
     Task<ApiResult<WebLinkResponse>> GetWebLinkAsync(string token, string hwid, string? next, CancellationToken ct = default);
-    /// <summary>Best-effort: zgłasza serwerowi nieznaną instalację.</summary>
+    /// <summary>Best-effort: báo máy chủ một bản cài không rõ.</summary>
     Task ReportUnknownInstallAsync(UnknownInstallReport report, string token, string hwid, CancellationToken ct = default);
 }
 

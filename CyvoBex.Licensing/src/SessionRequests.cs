@@ -1,9 +1,9 @@
 namespace CyvoBex.Licensing;
 
-/// <summary>Request aktywacji licencji.</summary>
+/// <summary>Yêu cầu kích hoạt giấy phép.</summary>
 public sealed record ActivateRequest(string Login, string Password, string Hwid, string Label, string AppVersion, string ServerId, string? Code = null);
 
-/// <summary>Request odświeżenia sesji (heartbeat).</summary>
+/// <summary>Yêu cầu làm mới phiên (heartbeat).</summary>
 public sealed record RefreshRequest(
     Guid SessionId,
     string RefreshSecret,
