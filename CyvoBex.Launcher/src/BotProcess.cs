@@ -11,7 +11,7 @@ using CyvoBex.Licensing;
 /// </summary>
 internal sealed class BotProcess(string installDir, IReadOnlyList<ECDsa> releaseKeys) : IBotHost
 {
-    public const string DefaultServerId = "tlbb-thanlong";
+    public const string DefaultServerId = BotInstance.DefaultServerId;
 
     /// <summary>
     /// KeepWatchdogWaiting finds wait flags by the UpdateWaitFile prefix, so a wait flag whose name

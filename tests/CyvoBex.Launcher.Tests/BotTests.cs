@@ -74,7 +74,7 @@ public class BotTests
         Assert.False(TileStates.Clickable((TileKind)kind, anyBusy: true));
     }
 
-    // ---------------- Cài lại bắt buộc trong RunTile (issue 11 mục 2) ----------------
+    // ---------------- Cài lại bắt buộc trong RunTile ----------------
 
     /// <summary>
     /// Lần mở trước thấy file bot bị tráo nên đặt _forceReinstall. RunTile phải tải lại gói trước khi giao phiên

@@ -152,7 +152,7 @@ public class UpdateTests : IDisposable
         Assert.Empty(Directory.GetFileSystemEntries(Bot));
     }
 
-    /// <summary>Phần chênh không dùng được thì cài cả gói (issue 11 #4: blob 404 từng ném ObjectDisposedException).</summary>
+    /// <summary>Phần chênh không dùng được thì cài cả gói (blob 404 từng ném ObjectDisposedException).</summary>
     [Theory]
     [InlineData("list-signature")]
     [InlineData("blob-404")]
