@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using static Folder;
 
@@ -220,6 +221,10 @@ public class InstallDirDialogTests
         string from = Install(tmp["A/CyvoBex"]);
         bool open = false;
         string? moved = "?";
+        // Validate ghi thử ".write-test" ở chỗ mới: một FIFO ở đó giữ lần kiểm tra đến khi test đọc nó
+        Directory.CreateDirectory(tmp["B/CyvoBex"]);
+        string probe = tmp["B/CyvoBex/.write-test"];
+        Assert.Equal(0, mkfifo(probe, 0x180));
 
         Ui.Run(() =>
         {
@@ -227,8 +232,9 @@ public class InstallDirDialogTests
             d.Shown += async (_, _) =>
             {
                 Get<TextBox>(d, "_target").Text = tmp["B"];
-                Get<Button>(d, "_move").PerformClick();   // Validate chạy nền
+                Get<Button>(d, "_move").PerformClick();   // Validate chạy nền, chờ ở FIFO
                 Get<Button>(d, "_cancel").PerformClick(); // bấm Hủy trước khi kiểm tra xong
+                await Task.Run(() => { using var f = new FileStream(probe, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete); f.ReadByte(); });
                 await Ui.Until(() => Get<Button>(d, "_pick").Enabled || d.MovedTo != null);
                 open = d.Visible;
                 d.Close();
@@ -245,6 +251,9 @@ public class InstallDirDialogTests
 
     private static T Get<T>(Form f, string name) =>
         (T)typeof(InstallDirDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f)!;
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int mkfifo(string path, uint mode);
 }
 
 file static class Folder
