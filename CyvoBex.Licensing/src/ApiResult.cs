@@ -4,7 +4,7 @@ namespace CyvoBex.Licensing;
 public sealed record ApiResult<T>(T? Value, int Status, ErrorResponse? Error) where T : class
 {
     public bool Ok => Value is not null;
-    /// <summary>Brak sieci / timeout / 429 / 5xx — nie obalamy sesji na tej podstawie.</summary>
+    /// <summary>Mất mạng / hết giờ / 429 / 5xx — không vì thế mà bỏ phiên.</summary>
     public bool Unreachable => Status == 0 || Status == 429 || Status >= 500;
 
     public static ApiResult<T> Success(T value) => new(value, 200, null);
